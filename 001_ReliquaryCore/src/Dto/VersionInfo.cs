@@ -1,0 +1,4 @@
+namespace Reliquary.Core.Dto;
+
+/// <summary>Version info.</summary>
+public sealed record VersionInfo(string Reliq, string Api);

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Reliquary.Views;
+
+public partial class VaultView : UserControl
+{
+}
