@@ -14,7 +14,7 @@ public interface ISecretStore
     /// Keyed by full origin, so a key stored for the https instance is not returned for http on the
     /// same host.
     /// </summary>
-    Secret Get(string host);
+    Secret? Get(string host);                // host = url без схемы/слешей (host[:port])
     void Set(string host, Secret s);
     void Delete(string host);
     IReadOnlyList<string> Hosts();

@@ -6,16 +6,6 @@ namespace Reliquary.Core;
 /// Секрет одного сервера.
 public sealed record Secret(string ServerId, string Login, string Pat);
 
-/// Локальный «кошелёк» PAT по серверу: PAT храним в `credentials.json` под ConfigDir
-/// (0600 на unix) ключом origin-хоста.
-public interface ISecretStore
-{
-    Secret? Get(string host);                // host = url без схемы/слешей (host[:port])
-    void Set(string host, Secret s);
-    void Delete(string host);
-    IReadOnlyList<string> Hosts();
-}
-
 public sealed class FileSecretStore : ISecretStore
 {
     sealed class Doc { public Dictionary<string, Secret> Credentials { get; set; } = new(); }

@@ -1,7 +1,5 @@
 namespace Reliquary.Core.Git;
 
-public enum ChangeKind { Modified, Added, Deleted, Renamed, Copied, TypeChange, Unmerged, Untracked }
-
 /// <summary>
 /// X and Y hold the two raw status letters, index then worktree.
 /// </summary>
