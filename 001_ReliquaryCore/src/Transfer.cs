@@ -19,6 +19,11 @@ public enum TransferPhase
     Uploading,
     Storing,
     Downloading,
+    /// <summary>Проверка скачанного файла (размер и SHA-256).</summary>
+    Verifying,
+    /// <summary>Все байты отправлены, сервер проверяет и сохраняет.</summary>
+    ServerProcessing,
+    CloudUploading,
 }
 
 /// <summary>

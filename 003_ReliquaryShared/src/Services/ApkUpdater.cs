@@ -26,7 +26,7 @@ public sealed class ApkUpdater
     public async Task<ApkCheck> CheckAsync(ServerRef server, CancellationToken ct = default)
     {
         using ServerClient client = _svc.ClientFor(server);
-        ClientManifest manifest = await client.ClientsManifestAsync(ct);
+        ClientsManifest manifest = await client.ClientsManifestAsync(ct);
         ClientEntry? entry = PickBest(manifest.Clients ?? []);
         if (entry == null)
             return new ApkCheck(null, null); // matches nothing — the server has no build here

@@ -141,7 +141,7 @@ public sealed partial class TransferItem : ObservableObject
     private int _stagePercent = -1;
     private string _stageEta = "";
 
-    public void ReportStage(string stage, int percent, string detail)
+    public void ReportStage(string stage, int percent, string detail = "")
     {
         var now = DateTime.UtcNow;
         // A new stage resets its stopwatch and drops percent samples from the old stage.

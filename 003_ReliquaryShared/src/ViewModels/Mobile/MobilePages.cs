@@ -82,7 +82,7 @@ public sealed partial class VaultFilePageViewModel : ObservableObject
                     // DeleteSelectedVersionAsync acts on the selection, not on a parameter.
                     Vault.SelectedVersion = v;
                     await Vault.DeleteSelectedVersionAsync();
-                }, destructive: true),
+                }, Danger: true),
             },
         });
 }
@@ -126,7 +126,7 @@ public sealed partial class VaultSharePageViewModel : ObservableObject
         {
             Title = "Отозвать ссылку",
             Message = "Ссылка перестанет работать; те, кто уже присоединился, доступ не теряют.",
-            Actions = { new SheetAction("Отозвать", () => Inner.RevokeShareCommand.ExecuteAsync(null), destructive: true) },
+            Actions = { new SheetAction("Отозвать", () => Inner.RevokeShareCommand.ExecuteAsync(null), Danger: true) },
         });
 
     [RelayCommand]
@@ -135,7 +135,7 @@ public sealed partial class VaultSharePageViewModel : ObservableObject
         {
             Title = "Убрать доступ",
             Message = g.Grant.GranteeLogin + " больше не увидит папку «" + FolderName + "».",
-            Actions = { new SheetAction("Убрать доступ", () => Inner.RemoveGrantCommand.ExecuteAsync(g.Grant.GranteeLogin), destructive: true) },
+            Actions = { new SheetAction("Убрать доступ", () => Inner.RemoveGrantCommand.ExecuteAsync(g.Grant.GranteeLogin), Danger: true) },
         });
 }
 

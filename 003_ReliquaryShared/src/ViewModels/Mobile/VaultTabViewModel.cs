@@ -163,7 +163,7 @@ public sealed partial class VaultTabViewModel : ObservableObject
             Shell.Nav.Push(VaultFolderPickerPageViewModel.ForMove(Shell, row));
             return Task.CompletedTask;
         }));
-        sheet.Actions.Add(new SheetAction(row.DeleteLabel, () => { PromptDelete(row); return Task.CompletedTask; }, isDestructive: true));
+        sheet.Actions.Add(new SheetAction(row.DeleteLabel, () => { PromptDelete(row); return Task.CompletedTask; }, Danger: true));
         Shell.ShowSheet(sheet);
     }
 
