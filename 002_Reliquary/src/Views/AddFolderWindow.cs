@@ -14,7 +14,7 @@ public partial class AddFolderWindow : Window
     public AddFolderWindow()
     {
         InitializeComponent();
-        FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
+        this.FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ public partial class AddFolderWindow : Window
             if (e.PropertyName == nameof(AddFolderViewModel.Adopted) && vm.Adopted is not null) Close();
         };
         DataContext = vm;
-        FindControl<Button>("BrowseBtn")!.Click += OnBrowse;
+        this.FindControl<Button>("BrowseBtn")!.Click += OnBrowse;
     }
 
     private async void OnBrowse(object? s, RoutedEventArgs e)

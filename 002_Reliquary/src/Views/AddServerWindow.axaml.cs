@@ -11,7 +11,7 @@ public partial class AddServerWindow : Window
         InitializeComponent();
         // Cancel is wired here, so it also works in the parameterless constructor that has no view
         // model.
-        FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
+        this.FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public partial class ShareFolderWindow : Window
 
     private async void OnCopy(object? s, RoutedEventArgs e)
     {
-        // The box is bound to CreatedUrl and shown only while that is non-empty, so an empty value
+        // The box is bound to NewUrl and shown only while that is non-empty, so an empty value
         // means nothing to copy.
         var url = this.FindControl<TextBox>("UrlBox")!.Text;
         if (string.IsNullOrEmpty(url)) return;

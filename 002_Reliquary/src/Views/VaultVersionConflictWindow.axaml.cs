@@ -13,8 +13,8 @@ public partial class VaultVersionConflictWindow : Window
     /// Never null: an empty box yields "", so callers cannot tell an untouched field from a cleared
     /// one.
     /// </summary>
-    public string VersionTitle => FindControl<TextBox>("TitleBox")!.Text ?? "";
-    public string VersionDescription => FindControl<TextBox>("DescriptionBox")!.Text ?? "";
+    public string VersionTitle => this.FindControl<TextBox>("TitleBox")!.Text ?? "";
+    public string VersionDescription => this.FindControl<TextBox>("DescriptionBox")!.Text ?? "";
 
     /// <summary>
     /// Parameterless constructor, likely for the XAML designer or loader; the message then shows an
@@ -25,9 +25,9 @@ public partial class VaultVersionConflictWindow : Window
     public VaultVersionConflictWindow(string fileName)
     {
         InitializeComponent();
-        FindControl<TextBlock>("MessageText")!.Text =
+        this.FindControl<TextBlock>("MessageText")!.Text =
             $"Файл «{fileName}» уже есть в этой папке. Загрузить как новую версию?";
-        FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
-        FindControl<Button>("ConfirmBtn")!.Click += (_, _) => { Confirmed = true; Close(); };
+        this.FindControl<Button>("CancelBtn")!.Click += (_, _) => Close();
+        this.FindControl<Button>("ConfirmBtn")!.Click += (_, _) => { Confirmed = true; Close(); };
     }
 }
