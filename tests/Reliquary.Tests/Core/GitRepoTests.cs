@@ -1,6 +1,6 @@
 using Reliquary.Core.Git;
 
-namespace Reliquary.Tests.Core;
+namespace Reliquary.Tests;
 
 public class GitRepoTests
 {

@@ -1,6 +1,6 @@
 using Reliquary.Core;
 
-namespace Reliquary.Tests.Core;
+namespace Reliquary.Tests;
 
 public class SettingsTests
 {
