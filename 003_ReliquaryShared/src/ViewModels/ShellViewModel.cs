@@ -48,9 +48,12 @@ public abstract partial class ShellViewModel : ViewModelBase
         Servers.Clear();
         foreach (var e in Svc.Config.Servers)
             Servers.Add(new ServerChoice(e, Svc.HasLiveToken(e)));
-        // Writing the backing field skips OnActiveServerChanged, so a rebuild never saves config,
-        // resets the vault or reloads repos. A stale ActiveServerId leaves this null.
+        // Writing the backing field skips OnActiveServerChanged, so a rebuild never saves config
+        // or reloads repos. A stale ActiveServerId leaves this null.
         _activeServer = Servers.FirstOrDefault(c => c.Id == Svc.Config.ActiveServerId);
+        // An explorer of another server (the active one was added or removed) is dropped; the next
+        // EnsureVault binds to the active server.
+        if (Vault != null && Vault.Server.Id != Svc.Config.ActiveServerId) { Vault = null; OnPropertyChanged(nameof(Vault)); }
         // Raised by hand because the field write above bypasses the generated notification.
         OnPropertyChanged(nameof(ActiveServer));
         OnPropertyChanged(nameof(HasServers));

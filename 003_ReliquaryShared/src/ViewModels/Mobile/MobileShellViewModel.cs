@@ -73,6 +73,15 @@ public sealed partial class MobileShellViewModel : ShellViewModel
         Update.Reset();
     }
 
+    /// <summary>
+    /// The vault and shared tabs have no server buttons of their own, so on them the explorer is
+    /// reopened for the new server at once.
+    /// </summary>
+    protected override void OnServerSwitched()
+    {
+        if (SelectedTab is MobileTab.Vault or MobileTab.Shared) EnsureVault();
+    }
+
     [RelayCommand]
     public void SelectTab(MobileTab tab) => SelectedTab = tab;
 
