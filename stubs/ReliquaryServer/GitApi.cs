@@ -150,8 +150,9 @@ public static partial class GitApi
             var (rv, sha) = await Resolve(dir, r, rev);
             var names = (await Out(dir, "ls-tree", "-z", "--name-only", sha)).Split('\0')
                 .Where(n => n.StartsWith("readme", StringComparison.OrdinalIgnoreCase)).ToList();
-            var file = names.FirstOrDefault(IsMarkdown) ?? names.FirstOrDefault()
-                ?? throw new ApiFail(404, "no_readme", "README нет");
+            var file = names.FirstOrDefault(IsMarkdown) ?? names.FirstOrDefault();
+            // Без README — пустое имя: клиент показывает «README нет», а не ошибку.
+            if (file is null) return new ReadmeResponse(rv, "", false, false, null);
             var (_, bytes) = await Bytes(dir, "cat-file", "blob", sha + ":" + file);
             var tooLarge = bytes.Length > MaxText;
             return new ReadmeResponse(rv, file, IsMarkdown(file), tooLarge, tooLarge ? null : Encoding.UTF8.GetString(bytes));
