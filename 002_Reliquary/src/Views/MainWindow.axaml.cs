@@ -13,18 +13,18 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
-        InitializeComponent();
+        BuildLayout();
     }
 
     /// <summary>
     /// One line of text: an accented lead, a space, then the rest of the text.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> AccentLineTemplate = new FuncDataTemplate<object>((_, _) =>
+    private static Control BuildServerChoiceItem()
     {
         var line = new TextBlock();
 
         var lead = new Run();
-        lead.Bind(Run.TextProperty, new Binding("Author"));
+        lead.Bind(Run.TextProperty, new Binding("Indicator"));
         // A dynamic resource rather than a fixed brush, so the lead recolours when the AppAccent
         // resource changes at run time.
         lead.Bind(TextElement.ForegroundProperty, new DynamicResourceExtension("AppAccent"));
@@ -34,38 +34,38 @@ public partial class MainWindow : Window
         line.Inlines.Add(new Run(" "));
 
         var text = new Run();
-        text.Bind(Run.TextProperty, new Binding("Text"));
+        text.Bind(Run.TextProperty, new Binding("Name"));
         line.Inlines.Add(text);
 
         return line;
-    });
+    }
 
     /// <summary>
     /// A title with an error line under it, shown only when there is an error.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> TitleWithErrorTemplate = new FuncDataTemplate<object>((_, _) =>
+    private static Control BuildRepoItem()
     {
         var panel = new StackPanel { Spacing = 1 };
 
         var title = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 13 };
-        title.Bind(TextBlock.TextProperty, new Binding("Name"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         panel.Children.Add(title);
 
         var error = new TextBlock { FontSize = 11 };
-        error.Bind(TextBlock.TextProperty, new Binding("Error"));
+        error.Bind(TextBlock.TextProperty, new Binding("Note"));
         error.Classes.Add("danger");
-        // Hides the line when Error is null or empty, so an entry without an error adds no blank
+        // Hides the line when Note is null or empty, so an entry without an error adds no blank
         // row.
-        error.Bind(IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
+        error.Bind(IsVisibleProperty, new Binding("Note") { Converter = StringConverters.IsNotNullOrEmpty });
         panel.Children.Add(error);
 
         return panel;
-    });
+    }
 
     /// <summary>
     /// A branch row: icon, name (bold when current) and a "current" marker.
     /// </summary>
-    internal static readonly FuncDataTemplate<object> BranchTemplate = new FuncDataTemplate<object>((_, _) =>
+    private static Control BuildBranchItem()
     {
         // Auto,*,Auto keeps the icon and the marker at their natural width and gives the name all
         // the space left between them.
@@ -91,5 +91,5 @@ public partial class MainWindow : Window
         row.Children.Add(current);
 
         return row;
-    });
+    }
 }

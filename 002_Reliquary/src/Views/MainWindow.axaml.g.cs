@@ -33,7 +33,8 @@ namespace Reliquary.Views {
             root.Children.Add(BuildToolbar(scope));
             root.Children.Add(BuildErrorBanner());
             root.Children.Add(BuildUpdateBanner());
-            root.Children.Add(BuildNoticeBanner());
+            root.Children.Add(BuildNoticeBanner("Notice", "DismissNoticeCommand"));
+            root.Children.Add(BuildNoticeBanner("UpdateStatus", "DismissUpdateCommand"));
             root.Children.Add(BuildTransfers());
             root.Children.Add(BuildBody(scope));
 
@@ -115,7 +116,7 @@ namespace Reliquary.Views {
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(left, 0);
-            left.Bind(Visual.IsVisibleProperty, new Binding("!IsVaultMode"));
+            left.Bind(Visual.IsVisibleProperty, new Binding("!ShowingVault"));
             left.Children.Add(BuildRepoButton(scope));
             left.Children.Add(BuildBranchButton(scope));
             left.Children.Add(BuildSyncButton(scope));
@@ -127,7 +128,7 @@ namespace Reliquary.Views {
                 Content = MakeIcon("IcoRefresh", 16)
             });
             refreshBtn.Classes.Add("rail");
-            refreshBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasRepo"));
+            refreshBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveRepo"));
             ToolTip.SetTip(refreshBtn, "Обновить: перечитать локальные изменения и проверить сервер");
             left.Children.Add(refreshBtn);
 
@@ -138,9 +139,9 @@ namespace Reliquary.Views {
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(status, 1);
-            status.Bind(TextBlock.TextProperty, new Binding("Pane.StatusText"));
+            status.Bind(TextBlock.TextProperty, new Binding("ActiveRepo.SyncLine"));
             status.Classes.Add("muted");
-            status.Bind(Visual.IsVisibleProperty, new Binding("!IsVaultMode"));
+            status.Bind(Visual.IsVisibleProperty, new Binding("!ShowingVault"));
 
             var right = new StackPanel {
                 Orientation = Orientation.Horizontal,
@@ -151,16 +152,16 @@ namespace Reliquary.Views {
 
             var reposBtn = new Button { Content = MakeIcon("IcoBranch", 16) };
             reposBtn.Classes.Add("rail");
-            reposBtn.BindClass("on", new Binding("!IsVaultMode"), null);
+            reposBtn.BindClass("on", new Binding("!ShowingVault"), null);
             reposBtn.Bind(Button.CommandProperty, new Binding("ShowReposCommand"));
             ToolTip.SetTip(reposBtn, "Репозитории");
             right.Children.Add(reposBtn);
 
             var vaultBtn = new Button { Content = MakeIcon("IcoInbox", 16) };
             vaultBtn.Classes.Add("rail");
-            vaultBtn.BindClass("on", new Binding("IsVaultMode"), null);
+            vaultBtn.BindClass("on", new Binding("ShowingVault"), null);
             vaultBtn.Bind(Button.CommandProperty, new Binding("ShowVaultCommand"));
-            vaultBtn.Bind(InputElement.IsEnabledProperty, new Binding("IsVaultAvailable"));
+            vaultBtn.Bind(InputElement.IsEnabledProperty, new Binding("ActiveServer") { Converter = ObjectConverters.IsNotNull });
             ToolTip.SetTip(vaultBtn, "Хранилище");
             right.Children.Add(vaultBtn);
 
@@ -216,7 +217,7 @@ namespace Reliquary.Views {
                 ItemTemplate = new FuncDataTemplate<ServerChoice>((_, _) => BuildServerChoiceItem())
             };
             serverBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Servers"));
-            serverBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedServer") { Mode = BindingMode.TwoWay });
+            serverBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ActiveServer") { Mode = BindingMode.TwoWay });
             panel.Children.Add(serverBox);
 
             var reposLabel = new TextBlock { Text = "Локальные репозитории", Margin = new Thickness(6, 8, 6, 0) };
@@ -227,8 +228,8 @@ namespace Reliquary.Views {
                 MaxHeight = 240,
                 ItemTemplate = new FuncDataTemplate<CloneRowViewModel>((_, _) => BuildRepoItem())
             });
-            repoList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Repos"));
-            repoList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRepo") { Mode = BindingMode.TwoWay });
+            repoList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Clones"));
+            repoList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedClone") { Mode = BindingMode.TwoWay });
             panel.Children.Add(repoList);
 
             panel.Children.Add(new Separator { Margin = new Thickness(0, 4, 0, 4) });
@@ -255,7 +256,7 @@ namespace Reliquary.Views {
             text.Children.Add(caption);
             var value = new TextBlock();
             value.Classes.Add("tb-value");
-            value.Bind(TextBlock.TextProperty, new Binding("RepoTitle"));
+            value.Bind(TextBlock.TextProperty, new Binding("RepoLabel"));
             text.Children.Add(value);
 
             var chevron = MakeIcon("IcoChevron", 14);
@@ -274,7 +275,7 @@ namespace Reliquary.Views {
         private Control BuildBranchButton(NameScope scope) {
             var branchBtn = Named(scope, "BranchBtn", new Button { MinWidth = 150 });
             branchBtn.Classes.Add("toolbtn");
-            branchBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasRepo"));
+            branchBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveRepo"));
 
             var panel = new StackPanel { Width = 260, Spacing = 4 };
 
@@ -282,7 +283,7 @@ namespace Reliquary.Views {
                 MaxHeight = 280,
                 ItemTemplate = new FuncDataTemplate<BranchRowViewModel>((_, _) => BuildBranchItem())
             });
-            branchList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Pane.Branches"));
+            branchList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ActiveRepo.Branches"));
             panel.Children.Add(branchList);
 
             panel.Children.Add(new Separator { Margin = new Thickness(0, 4, 0, 4) });
@@ -291,11 +292,11 @@ namespace Reliquary.Views {
             newBranch.Margin = new Thickness(4, 0, 4, 2);
             var nameBox = new TextBox { Watermark = "новая ветка от HEAD" };
             Grid.SetColumn(nameBox, 0);
-            nameBox.Bind(TextBox.TextProperty, new Binding("Pane.NewBranchName") { Mode = BindingMode.TwoWay });
+            nameBox.Bind(TextBox.TextProperty, new Binding("ActiveRepo.NewBranchName") { Mode = BindingMode.TwoWay });
             newBranch.Children.Add(nameBox);
             var createBtn = new Button { Content = "Создать", Margin = new Thickness(6, 0, 0, 0) };
             Grid.SetColumn(createBtn, 1);
-            createBtn.Bind(Button.CommandProperty, new Binding("Pane.CreateBranchCommand"));
+            createBtn.Bind(Button.CommandProperty, new Binding("ActiveRepo.CreateBranchCommand"));
             newBranch.Children.Add(createBtn);
             panel.Children.Add(newBranch);
 
@@ -314,7 +315,7 @@ namespace Reliquary.Views {
             text.Children.Add(caption);
             var value = new TextBlock();
             value.Classes.Add("tb-value");
-            value.Bind(TextBlock.TextProperty, new Binding("Pane.CurrentBranch") { FallbackValue = "—" });
+            value.Bind(TextBlock.TextProperty, new Binding("ActiveRepo.Branch") { FallbackValue = "—" });
             text.Children.Add(value);
 
             var chevron = MakeIcon("IcoChevron", 14);
@@ -335,8 +336,8 @@ namespace Reliquary.Views {
             var syncBtn = Named(scope, "SyncBtn", new Button { MinWidth = 170 });
             syncBtn.Classes.Add("toolbtn");
             syncBtn.Classes.Add("accent");
-            syncBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasRepo"));
-            syncBtn.Bind(Button.CommandProperty, new Binding("Pane.SyncCommand"));
+            syncBtn.Bind(InputElement.IsEnabledProperty, new Binding("HasActiveRepo"));
+            syncBtn.Bind(Button.CommandProperty, new Binding("ActiveRepo.SyncCommand"));
 
             var syncIcon = new PathIcon {
                 Width = 15,
@@ -345,7 +346,7 @@ namespace Reliquary.Views {
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(syncIcon, 0);
-            syncIcon.Bind(PathIcon.DataProperty, new Binding("Pane.SyncIcon") {
+            syncIcon.Bind(PathIcon.DataProperty, new Binding("ActiveRepo.SyncIcon") {
                 Converter = UiConverters.Icon,
                 FallbackValue = Icon("IcoSync")
             });
@@ -354,11 +355,11 @@ namespace Reliquary.Views {
             Grid.SetColumn(text, 1);
             var title = new TextBlock();
             title.Classes.Add("tb-value");
-            title.Bind(TextBlock.TextProperty, new Binding("Pane.SyncTitle") { FallbackValue = "Получить изменения" });
+            title.Bind(TextBlock.TextProperty, new Binding("ActiveRepo.SyncLabel") { FallbackValue = "Получить изменения" });
             text.Children.Add(title);
             var subtitle = new TextBlock();
             subtitle.Classes.Add("tb-caption");
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Pane.SyncSubtitle") { FallbackValue = "" });
+            subtitle.Bind(TextBlock.TextProperty, new Binding("ActiveRepo.SyncSub") { FallbackValue = "" });
             text.Children.Add(subtitle);
 
             var content = MakeGrid("Auto,*");
@@ -375,7 +376,7 @@ namespace Reliquary.Views {
                 TextWrapping = TextWrapping.Wrap
             };
             Grid.SetColumn(message, 0);
-            message.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
+            message.Bind(TextBlock.TextProperty, new Binding("Error"));
 
             var hideBtn = new Button { Content = MakeIcon("IcoClose", 12) };
             Grid.SetColumn(hideBtn, 1);
@@ -394,7 +395,7 @@ namespace Reliquary.Views {
             };
             banner.Classes.Add("rail");
             DockPanel.SetDock(banner, Dock.Top);
-            banner.Bind(Visual.IsVisibleProperty, new Binding("ErrorText") { Converter = StringConverters.IsNotNullOrEmpty });
+            banner.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
             return banner;
         }
 
@@ -404,7 +405,7 @@ namespace Reliquary.Views {
                 FontSize = 12.5
             };
             Grid.SetColumn(message, 0);
-            message.Bind(TextBlock.TextProperty, new Binding("UpdateVersion") { StringFormat = "Доступна новая версия {0}" });
+            message.Bind(TextBlock.TextProperty, new Binding("UpdateAvailableVersion") { StringFormat = "Доступна новая версия {0}" });
 
             var progress = new ProgressBar {
                 Width = 140,
@@ -415,17 +416,17 @@ namespace Reliquary.Views {
             };
             Grid.SetColumn(progress, 1);
             progress.Bind(RangeBase.ValueProperty, new Binding("UpdateProgress"));
-            progress.Bind(Visual.IsVisibleProperty, new Binding("IsUpdating"));
+            progress.Bind(Visual.IsVisibleProperty, new Binding("UpdateBusy"));
 
             var installBtn = new Button { Content = "Установить и перезапустить" };
             Grid.SetColumn(installBtn, 2);
             installBtn.Classes.Add("primary");
-            installBtn.Bind(InputElement.IsEnabledProperty, new Binding("!IsUpdating"));
+            installBtn.Bind(InputElement.IsEnabledProperty, new Binding("!UpdateBusy"));
             installBtn.Bind(Button.CommandProperty, new Binding("InstallUpdateCommand"));
 
             var laterBtn = new Button { Content = "Позже" };
             Grid.SetColumn(laterBtn, 3);
-            laterBtn.Bind(InputElement.IsEnabledProperty, new Binding("!IsUpdating"));
+            laterBtn.Bind(InputElement.IsEnabledProperty, new Binding("!UpdateBusy"));
             laterBtn.Bind(Button.CommandProperty, new Binding("DismissUpdateCommand"));
 
             var grid = MakeGrid("*,Auto,Auto,Auto");
@@ -442,11 +443,11 @@ namespace Reliquary.Views {
             };
             banner.Classes.Add("rail");
             DockPanel.SetDock(banner, Dock.Top);
-            banner.Bind(Visual.IsVisibleProperty, new Binding("UpdateVersion") { Converter = StringConverters.IsNotNullOrEmpty });
+            banner.Bind(Visual.IsVisibleProperty, new Binding("UpdateAvailableVersion") { Converter = StringConverters.IsNotNullOrEmpty });
             return banner;
         }
 
-        private Control BuildNoticeBanner() {
+        private Control BuildNoticeBanner(string text, string dismiss) {
             var message = new TextBlock {
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 12,
@@ -454,12 +455,12 @@ namespace Reliquary.Views {
             };
             Grid.SetColumn(message, 0);
             message.Classes.Add("muted");
-            message.Bind(TextBlock.TextProperty, new Binding("UpdateNote"));
+            message.Bind(TextBlock.TextProperty, new Binding(text));
 
             var hideBtn = new Button { Content = MakeIcon("IcoClose", 12) };
             Grid.SetColumn(hideBtn, 1);
             hideBtn.Classes.Add("rail");
-            hideBtn.Bind(Button.CommandProperty, new Binding("DismissUpdateCommand"));
+            hideBtn.Bind(Button.CommandProperty, new Binding(dismiss));
             ToolTip.SetTip(hideBtn, "Скрыть");
 
             var grid = MakeGrid("*,Auto");
@@ -473,7 +474,7 @@ namespace Reliquary.Views {
             };
             banner.Classes.Add("rail");
             DockPanel.SetDock(banner, Dock.Top);
-            banner.Bind(Visual.IsVisibleProperty, new Binding("UpdateNote") { Converter = StringConverters.IsNotNullOrEmpty });
+            banner.Bind(Visual.IsVisibleProperty, new Binding(text) { Converter = StringConverters.IsNotNullOrEmpty });
             return banner;
         }
 
@@ -483,8 +484,8 @@ namespace Reliquary.Views {
                 ItemTemplate = new FuncDataTemplate<TransferItem>((_, _) => BuildTransferItem())
             };
             DockPanel.SetDock(transfers, Dock.Top);
-            transfers.Bind(ItemsControl.ItemsSourceProperty, new Binding("Transfers.Items"));
-            transfers.Bind(Visual.IsVisibleProperty, new Binding("Transfers.HasItems"));
+            transfers.Bind(ItemsControl.ItemsSourceProperty, new Binding("Transfers.Active"));
+            transfers.Bind(Visual.IsVisibleProperty, new Binding("Transfers.HasActive"));
             return transfers;
         }
 
@@ -497,7 +498,7 @@ namespace Reliquary.Views {
                 Spacing = 8,
                 MaxWidth = 360
             };
-            empty.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyState"));
+            empty.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyRepoState"));
 
             var inbox = MakeIcon("IcoInbox", 26);
             BindResource(inbox, TemplatedControl.ForegroundProperty, "AppTextFaint");
@@ -533,15 +534,15 @@ namespace Reliquary.Views {
             var pane = new ContentControl {
                 ContentTemplate = new FuncDataTemplate<RepoPaneViewModel>((_, _) => BuildRepoPane())
             };
-            pane.Bind(ContentControl.ContentProperty, new Binding("Pane"));
-            pane.Bind(Visual.IsVisibleProperty, new Binding("ShowPane"));
+            pane.Bind(ContentControl.ContentProperty, new Binding("ActiveRepo"));
+            pane.Bind(Visual.IsVisibleProperty, new Binding("ShowRepoPane"));
             body.Children.Add(pane);
 
             var vault = new ContentControl {
                 ContentTemplate = new FuncDataTemplate<VaultViewModel>((_, _) => BuildVaultPane())
             };
             vault.Bind(ContentControl.ContentProperty, new Binding("Vault"));
-            vault.Bind(Visual.IsVisibleProperty, new Binding("IsVaultMode"));
+            vault.Bind(Visual.IsVisibleProperty, new Binding("ShowingVault"));
             body.Children.Add(vault);
 
             return body;
