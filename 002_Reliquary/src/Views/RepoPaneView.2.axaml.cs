@@ -8,15 +8,15 @@ using Avalonia.Media;
 namespace Reliquary.Views;
 
 /// <summary>
-/// One repo: a checkbox, its name, and a chip carrying the aggregate counts (<c>469/351/22</c>).
+/// One changed file: a checkbox, its path, and a chip carrying its status letter (<c>A</c>, <c>M</c>, <c>D</c>).
 /// </summary>
 public partial class RepoPaneView : UserControl
 {
     /// <summary>
     /// Builds one row template; every binding is by path name, so the row's DataContext must expose
-    /// IsSelected, Name, Counts and the three Has* flags, or the bindings stay empty.
+    /// IsChecked, Display, Status and the three Is* flags, or the bindings stay empty.
     /// </summary>
-    private static Control BuildRepoRow()
+    private static Control BuildFileRow()
     {
         // The star column lets only the name shrink, so checkbox and chip keep full width.
         var grid = new Grid
@@ -30,8 +30,8 @@ public partial class RepoPaneView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(check, 0);
-        // Two-way so ticking the box writes IsSelected back to the item.
-        check.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected") { Mode = BindingMode.TwoWay });
+        // Two-way so ticking the box writes IsChecked back to the item.
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
         grid.Children.Add(check);
 
         var name = new TextBlock
@@ -41,20 +41,19 @@ public partial class RepoPaneView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Display"));
         grid.Children.Add(name);
 
         var chip = new Border();
         Grid.SetColumn(chip, 2);
         chip.Classes.Add("chip");
-        // Each flag toggles its own class independently, so a repo with both additions and
-        // deletions carries add and del together; styles decide which colour wins.
-        chip.BindClass("add", new Binding("HasAdditions"), null);
-        chip.BindClass("del", new Binding("HasDeletions"), null);
-        chip.BindClass("mod", new Binding("HasModifications"), null);
+        // Each flag toggles its own class independently; a status sets at most one of them.
+        chip.BindClass("add", new Binding("IsAdded"), null);
+        chip.BindClass("del", new Binding("IsDeleted"), null);
+        chip.BindClass("mod", new Binding("IsModified"), null);
 
         var counts = new TextBlock();
-        counts.Bind(TextBlock.TextProperty, new Binding("Counts"));
+        counts.Bind(TextBlock.TextProperty, new Binding("Status"));
         chip.Child = counts;
         grid.Children.Add(chip);
 

@@ -31,7 +31,7 @@ public partial class RepoPaneView : UserControl
 			[!Border.BorderBrushProperty] = Resource("AppDanger"),
 			BorderThickness = new Thickness(0, 0, 0, 1),
 			Padding = new Thickness(14, 8),
-			[!Visual.IsVisibleProperty] = new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty },
+			[!Visual.IsVisibleProperty] = new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty },
 			Child = new Grid
 			{
 				ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -40,7 +40,7 @@ public partial class RepoPaneView : UserControl
 					new SelectableTextBlock
 					{
 						[Grid.ColumnProperty] = 0,
-						[!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+						[!TextBlock.TextProperty] = new Binding("Error"),
 						Classes = { "mono" },
 						FontSize = 12,
 						[!TextBlock.ForegroundProperty] = Resource("AppDanger"),
@@ -66,7 +66,7 @@ public partial class RepoPaneView : UserControl
 		{
 			Name = "ChangesList",
 			[!ItemsControl.ItemsSourceProperty] = new Binding("Changes"),
-			[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChange", BindingMode.TwoWay),
+			[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedFile", BindingMode.TwoWay),
 			Padding = new Thickness(6, 4),
 			ItemTemplate = new FuncDataTemplate<FileRowViewModel>((_, _) => BuildFileRow()),
 		};
@@ -116,14 +116,14 @@ public partial class RepoPaneView : UserControl
 								{
 									[Grid.RowProperty] = 0,
 									[Grid.ColumnProperty] = 1,
-									[!TextBox.TextProperty] = new Binding("CommitSummary", BindingMode.TwoWay),
+									[!TextBox.TextProperty] = new Binding("Summary", BindingMode.TwoWay),
 									Watermark = "Краткое описание (обязательно)",
 								},
 								new TextBox
 								{
 									[Grid.RowProperty] = 1,
 									[Grid.ColumnProperty] = 1,
-									[!TextBox.TextProperty] = new Binding("CommitDescription", BindingMode.TwoWay),
+									[!TextBox.TextProperty] = new Binding("Details", BindingMode.TwoWay),
 									Watermark = "Подробности (необязательно)",
 									AcceptsReturn = true,
 									MaxHeight = 90,
@@ -174,7 +174,7 @@ public partial class RepoPaneView : UserControl
 											Width = 30,
 											Height = 26,
 											[ToolTip.TipProperty] = "Выбрать все",
-											[!Button.CommandProperty] = new Binding("SelectAllCommand"),
+											[!Button.CommandProperty] = new Binding("CheckAllCommand"),
 											Content = new PathIcon { Data = FindIcon("IcoPlus"), Width = 13, Height = 13 },
 										},
 										new Button
@@ -183,7 +183,7 @@ public partial class RepoPaneView : UserControl
 											Width = 30,
 											Height = 26,
 											[ToolTip.TipProperty] = "Снять все",
-											[!Button.CommandProperty] = new Binding("UnselectAllCommand"),
+											[!Button.CommandProperty] = new Binding("UncheckAllCommand"),
 											Content = new PathIcon { Data = FindIcon("IcoMin"), Width = 13, Height = 13 },
 										},
 									},
@@ -198,7 +198,7 @@ public partial class RepoPaneView : UserControl
 						[!Border.BackgroundProperty] = Resource("AppAccentSoft"),
 						[!Border.BorderBrushProperty] = Resource("AppBorder"),
 						BorderThickness = new Thickness(0, 0, 0, 1),
-						[!Visual.IsVisibleProperty] = new Binding("GitignoreHint") { Converter = StringConverters.IsNotNullOrEmpty },
+						[!Visual.IsVisibleProperty] = new Binding("IgnoreSuggestion") { Converter = StringConverters.IsNotNullOrEmpty },
 						Child = new StackPanel
 						{
 							Spacing = 6,
@@ -206,7 +206,7 @@ public partial class RepoPaneView : UserControl
 							{
 								new TextBlock
 								{
-									[!TextBlock.TextProperty] = new Binding("GitignoreHint"),
+									[!TextBlock.TextProperty] = new Binding("IgnoreSuggestion"),
 									FontSize = 12,
 									TextWrapping = TextWrapping.Wrap,
 								},
@@ -220,12 +220,12 @@ public partial class RepoPaneView : UserControl
 										{
 											Classes = { "primary" },
 											Content = "Добавить .gitignore",
-											[!Button.CommandProperty] = new Binding("AddGitignoreCommand"),
+											[!Button.CommandProperty] = new Binding("ApplyIgnoreTemplateCommand"),
 										},
 										new Button
 										{
 											Content = "Не нужно",
-											[!Button.CommandProperty] = new Binding("DismissGitignoreCommand"),
+											[!Button.CommandProperty] = new Binding("DismissIgnoreSuggestionCommand"),
 										},
 									},
 								},
@@ -272,7 +272,7 @@ public partial class RepoPaneView : UserControl
 		HistoryList = new ListBox
 		{
 			Name = "HistoryList",
-			[!ItemsControl.ItemsSourceProperty] = new Binding("Commits"),
+			[!ItemsControl.ItemsSourceProperty] = new Binding("History"),
 			[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedCommit", BindingMode.TwoWay),
 			Padding = new Thickness(6, 0),
 			ItemTemplate = new FuncDataTemplate<CommitRowViewModel>((_, _) => BuildCommitRow()),
@@ -290,7 +290,7 @@ public partial class RepoPaneView : UserControl
 						[DockPanel.DockProperty] = Dock.Top,
 						Margin = new Thickness(12, 8),
 						Content = "Все ветки",
-						[!ToggleButton.IsCheckedProperty] = new Binding("ShowAllBranches", BindingMode.TwoWay),
+						[!ToggleButton.IsCheckedProperty] = new Binding("HistoryAllBranches", BindingMode.TwoWay),
 					},
 					new TextBlock
 					{
@@ -299,7 +299,7 @@ public partial class RepoPaneView : UserControl
 						Classes = { "muted" },
 						FontSize = 11,
 						Text = "показаны последние 200 коммитов",
-						[!Visual.IsVisibleProperty] = new Binding("IsHistoryTruncated"),
+						[!Visual.IsVisibleProperty] = new Binding("HistoryHasOlder"),
 					},
 					HistoryList,
 				},
@@ -419,10 +419,10 @@ public partial class RepoPaneView : UserControl
 					Padding = new Thickness(14, 9),
 					[!Border.BorderBrushProperty] = Resource("AppBorder"),
 					BorderThickness = new Thickness(0, 0, 0, 1),
-					[!Visual.IsVisibleProperty] = new Binding("HasDetailHeader"),
+					[!Visual.IsVisibleProperty] = new Binding("PaneHeaderVisible"),
 					Child = new TextBlock
 					{
-						[!TextBlock.TextProperty] = new Binding("DetailHeader"),
+						[!TextBlock.TextProperty] = new Binding("PaneHeader"),
 						Classes = { "mono" },
 						FontSize = 12,
 						TextTrimming = TextTrimming.CharacterEllipsis,
@@ -434,7 +434,7 @@ public partial class RepoPaneView : UserControl
 					{
 						new StackPanel
 						{
-							[!Visual.IsVisibleProperty] = new Binding("ShowPlaceholder"),
+							[!Visual.IsVisibleProperty] = new Binding("PaneEmpty"),
 							VerticalAlignment = VerticalAlignment.Center,
 							HorizontalAlignment = HorizontalAlignment.Center,
 							Spacing = 6,
@@ -443,7 +443,7 @@ public partial class RepoPaneView : UserControl
 							{
 								new TextBlock
 								{
-									[!TextBlock.TextProperty] = new Binding("PlaceholderText"),
+									[!TextBlock.TextProperty] = new Binding("PaneEmptyText"),
 									Classes = { "muted" },
 									TextAlignment = TextAlignment.Center,
 									TextWrapping = TextWrapping.Wrap,
@@ -463,10 +463,10 @@ public partial class RepoPaneView : UserControl
 						},
 						new ScrollViewer
 						{
-							[!Visual.IsVisibleProperty] = new Binding("ShowCommitDetails"),
+							[!Visual.IsVisibleProperty] = new Binding("ShowCard"),
 							Content = new SelectableTextBlock
 							{
-								[!TextBlock.TextProperty] = new Binding("CommitDetails"),
+								[!TextBlock.TextProperty] = new Binding("CommitCardText"),
 								Classes = { "mono" },
 								FontSize = 12,
 								Margin = new Thickness(14),
@@ -474,7 +474,7 @@ public partial class RepoPaneView : UserControl
 						},
 						new ScrollViewer
 						{
-							[!Visual.IsVisibleProperty] = new Binding("ShowIssueDetails"),
+							[!Visual.IsVisibleProperty] = new Binding("ShowIssue"),
 							Content = new StackPanel
 							{
 								Margin = new Thickness(14),
@@ -489,14 +489,14 @@ public partial class RepoPaneView : UserControl
 											new TextBlock
 											{
 												[Grid.ColumnProperty] = 0,
-												[!TextBlock.TextProperty] = new Binding("IssueDetail.Title"),
+												[!TextBlock.TextProperty] = new Binding("SelectedIssueDetail.Title"),
 												Classes = { "h2" },
 												TextWrapping = TextWrapping.Wrap,
 											},
 											new Button
 											{
 												[Grid.ColumnProperty] = 1,
-												[!ContentControl.ContentProperty] = new Binding("IssueStateActionText"),
+												[!ContentControl.ContentProperty] = new Binding("ToggleIssueLabel"),
 												[!Button.CommandProperty] = new Binding("ToggleIssueStateCommand"),
 												Margin = new Thickness(8, 0, 0, 0),
 											},
@@ -504,21 +504,21 @@ public partial class RepoPaneView : UserControl
 									},
 									new TextBlock
 									{
-										[!TextBlock.TextProperty] = new Binding("IssueDetail.Number") { StringFormat = "#{0}" },
+										[!TextBlock.TextProperty] = new Binding("SelectedIssueDetail.Number") { StringFormat = "#{0}" },
 										Classes = { "muted" },
 										FontSize = 12,
 									},
 									new SelectableTextBlock
 									{
-										[!TextBlock.TextProperty] = new Binding("IssueDetail.Body"),
+										[!TextBlock.TextProperty] = new Binding("SelectedIssueDetail.Body"),
 										TextWrapping = TextWrapping.Wrap,
 										FontSize = 13,
-										[!Visual.IsVisibleProperty] = new Binding("IssueDetail.Body") { Converter = StringConverters.IsNotNullOrEmpty },
+										[!Visual.IsVisibleProperty] = new Binding("SelectedIssueDetail.Body") { Converter = StringConverters.IsNotNullOrEmpty },
 									},
 									new Separator(),
 									new ItemsControl
 									{
-										[!ItemsControl.ItemsSourceProperty] = new Binding("IssueDetail.Comments"),
+										[!ItemsControl.ItemsSourceProperty] = new Binding("SelectedIssueDetail.CommentsThread"),
 										ItemTemplate = new FuncDataTemplate<CommentInfo>((_, _) => BuildCommentRow()),
 									},
 									new Grid
@@ -530,7 +530,7 @@ public partial class RepoPaneView : UserControl
 											new TextBox
 											{
 												[Grid.ColumnProperty] = 0,
-												[!TextBox.TextProperty] = new Binding("NewComment", BindingMode.TwoWay),
+												[!TextBox.TextProperty] = new Binding("NewCommentText", BindingMode.TwoWay),
 												Watermark = "Написать комментарий…",
 												AcceptsReturn = true,
 												MaxHeight = 80,
@@ -542,7 +542,7 @@ public partial class RepoPaneView : UserControl
 												Classes = { "primary" },
 												Content = "Отправить",
 												VerticalAlignment = VerticalAlignment.Bottom,
-												[!Button.CommandProperty] = new Binding("SendCommentCommand"),
+												[!Button.CommandProperty] = new Binding("PostCommentCommand"),
 											},
 										},
 									},
