@@ -17,24 +17,6 @@ namespace Reliquary.Views;
 
 public partial class VaultView : UserControl
 {
-    // ── кнопки верхней панели
-    public event EventHandler<RoutedEventArgs>? OnAddMenuClicked;
-    public event EventHandler<RoutedEventArgs>? OnShareFolderClicked;
-    public event EventHandler<RoutedEventArgs>? OnJoinShareClicked;
-
-    // ── правая панель
-    public event EventHandler<RoutedEventArgs>? OnNewVersion;
-    public event EventHandler<RoutedEventArgs>? OnDownloadClicked;
-    public event EventHandler<RoutedEventArgs>? OnDeleteClicked;
-
-    public VaultView()
-    {
-        InitializeComponent();
-        // Must run after InitializeComponent, because Find only resolves names once the scope is
-        // set on this control and completed.
-        WireUp();
-    }
-
     private void InitializeComponent()
     {
         var scope = new NameScope();
@@ -73,7 +55,7 @@ public partial class VaultView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(title, 0);
-        title.Bind(TextBlock.TextProperty, new Binding("CurrentTitle"));
+        title.Bind(TextBlock.TextProperty, new Binding("PathText"));
         title.Classes.Add("dtitle");
         header.Children.Add(title);
 
@@ -91,12 +73,12 @@ public partial class VaultView : UserControl
         headerButtons.Children.Add(shareFolderBtn);
 
         var upBtn = new Button { Content = "Наверх" };
-        upBtn.Bind(Button.CommandProperty, new Binding("UpCommand"));
-        upBtn.Bind(IsEnabledProperty, new Binding("!IsAtRoot"));
+        upBtn.Bind(Button.CommandProperty, new Binding("GoUpCommand"));
+        upBtn.Bind(IsEnabledProperty, new Binding("!AtRoot"));
         headerButtons.Children.Add(upBtn);
 
         var refreshBtn = new Button { Content = "Обновить" };
-        refreshBtn.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
+        refreshBtn.Bind(Button.CommandProperty, new Binding("LoadCommand"));
         headerButtons.Children.Add(refreshBtn);
 
         var addMenuBtn = new Button { Content = "+ Добавить", Name = "AddMenuBtn" };
@@ -112,9 +94,9 @@ public partial class VaultView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         DockPanel.SetDock(errorText, Dock.Top);
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
         errorText.Classes.Add("danger");
-        errorText.Bind(IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        errorText.Bind(IsVisibleProperty, new Binding("Error") { Converter = StringConverters.IsNotNullOrEmpty });
         root.Children.Add(errorText);
 
         // ── уведомления
@@ -125,14 +107,14 @@ public partial class VaultView : UserControl
         };
         DockPanel.SetDock(noticesBorder, Dock.Top);
         noticesBorder.Classes.Add("panel");
-        noticesBorder.Bind(IsVisibleProperty, new Binding("HasNotices"));
+        noticesBorder.Bind(IsVisibleProperty, new Binding("HasServerUploads"));
         root.Children.Add(noticesBorder);
 
         var notices = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildNoticeItem())
         };
-        notices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Notices"));
+        notices.Bind(ItemsControl.ItemsSourceProperty, new Binding("ServerUploads"));
         noticesBorder.Child = notices;
 
         // ── основная сетка
@@ -187,7 +169,7 @@ public partial class VaultView : UserControl
             }
         };
         scope.Register("OwnTreeView", ownTreeView);
-        ownTreeView.Bind(ItemsControl.ItemsSourceProperty, new Binding("OwnFolders"));
+        ownTreeView.Bind(ItemsControl.ItemsSourceProperty, new Binding("OwnTree"));
         treeStack.Children.Add(ownTreeView);
 
         var sharedLabel = new TextBlock
@@ -197,7 +179,7 @@ public partial class VaultView : UserControl
             Margin = new Thickness(6, 12, 0, 2)
         };
         sharedLabel.Classes.Add("label");
-        sharedLabel.Bind(IsVisibleProperty, new Binding("SharedFolders.Count"));
+        sharedLabel.Bind(IsVisibleProperty, new Binding("SharedRoots.Count"));
         treeStack.Children.Add(sharedLabel);
 
         var sharedTreeView = new TreeView
@@ -214,8 +196,8 @@ public partial class VaultView : UserControl
             }
         };
         scope.Register("SharedTreeView", sharedTreeView);
-        sharedTreeView.Bind(ItemsControl.ItemsSourceProperty, new Binding("SharedFolders"));
-        sharedTreeView.Bind(IsVisibleProperty, new Binding("SharedFolders.Count"));
+        sharedTreeView.Bind(ItemsControl.ItemsSourceProperty, new Binding("SharedRoots"));
+        sharedTreeView.Bind(IsVisibleProperty, new Binding("SharedRoots.Count"));
         treeStack.Children.Add(sharedTreeView);
 
         // ── список файлов
@@ -263,7 +245,7 @@ public partial class VaultView : UserControl
         // ── правая панель
         var detailsPanel = new DockPanel();
         Grid.SetColumn(detailsPanel, 4);
-        detailsPanel.Bind(IsEnabledProperty, new Binding("IsFileSelected"));
+        detailsPanel.Bind(IsEnabledProperty, new Binding("HasSelectedFile"));
         body.Children.Add(detailsPanel);
 
         var fileHeader = new StackPanel { Spacing = 8, Margin = new Thickness(0, 0, 0, 10) };
@@ -279,7 +261,7 @@ public partial class VaultView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(fileTitle, 0);
-        fileTitle.Bind(TextBlock.TextProperty, new Binding("SelectedRow.Name") { FallbackValue = "Выберите файл слева" });
+        fileTitle.Bind(TextBlock.TextProperty, new Binding("SelectedRow.Node.Name") { FallbackValue = "Выберите файл слева" });
         fileTitle.Classes.Add("dtitle");
         fileTitleGrid.Children.Add(fileTitle);
 
@@ -299,13 +281,13 @@ public partial class VaultView : UserControl
 
         var renameBtn = new Button { Content = "Переименовать", Margin = new Thickness(6, 0, 0, 0) };
         Grid.SetColumn(renameBtn, 1);
-        renameBtn.Bind(Button.CommandProperty, new Binding("RenameCommand"));
+        renameBtn.Bind(Button.CommandProperty, new Binding("RenameSelectedCommand"));
         renameGrid.Children.Add(renameBtn);
 
         var deleteFileBtn = new Button { Content = "Удалить файл", Margin = new Thickness(6, 0, 0, 0) };
         Grid.SetColumn(deleteFileBtn, 2);
         deleteFileBtn.Classes.Add("danger");
-        deleteFileBtn.Bind(Button.CommandProperty, new Binding("DeleteFileCommand"));
+        deleteFileBtn.Bind(Button.CommandProperty, new Binding("DeleteSelectedCommand"));
         renameGrid.Children.Add(deleteFileBtn);
 
         var versionsBorder = new Border();
@@ -317,7 +299,7 @@ public partial class VaultView : UserControl
 
         var versionEditor = new StackPanel { Spacing = 6, Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(versionEditor, Dock.Bottom);
-        versionEditor.Bind(IsEnabledProperty, new Binding("IsVersionSelected"));
+        versionEditor.Bind(IsEnabledProperty, new Binding("HasSelectedVersion"));
         versionsPanel.Children.Add(versionEditor);
 
         var versionMetaGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,Auto") };
@@ -325,7 +307,7 @@ public partial class VaultView : UserControl
 
         var versionNameBox = new TextBox { Watermark = "название версии" };
         Grid.SetColumn(versionNameBox, 0);
-        versionNameBox.Bind(TextBox.TextProperty, new Binding("SelectedVersion.Name") { Mode = BindingMode.TwoWay });
+        versionNameBox.Bind(TextBox.TextProperty, new Binding("SelectedVersion.TitleEdit") { Mode = BindingMode.TwoWay });
         versionMetaGrid.Children.Add(versionNameBox);
 
         var versionDescriptionBox = new TextBox
@@ -337,7 +319,7 @@ public partial class VaultView : UserControl
             Margin = new Thickness(6, 0, 0, 0)
         };
         Grid.SetColumn(versionDescriptionBox, 1);
-        versionDescriptionBox.Bind(TextBox.TextProperty, new Binding("SelectedVersion.Description") { Mode = BindingMode.TwoWay });
+        versionDescriptionBox.Bind(TextBox.TextProperty, new Binding("SelectedVersion.DescriptionEdit") { Mode = BindingMode.TwoWay });
         versionMetaGrid.Children.Add(versionDescriptionBox);
 
         var saveVersionMetaBtn = new Button { Content = "Сохранить", Margin = new Thickness(6, 0, 0, 0) };
@@ -366,7 +348,7 @@ public partial class VaultView : UserControl
         });
 
         var versionInfo = new TextBlock { FontSize = 11 };
-        versionInfo.Bind(TextBlock.TextProperty, new Binding("SelectedVersion.Details"));
+        versionInfo.Bind(TextBlock.TextProperty, new Binding("SelectedVersion.Sub"));
         versionInfo.Classes.Add("label");
         confirmPanel.Children.Add(versionInfo);
 
@@ -398,21 +380,4 @@ public partial class VaultView : UserControl
     /// </summary>
     private static Func<IServiceProvider?, object?> TemplateOf(Func<Control> build) =>
         _ => new TemplateResult<Control>(build(), new NameScope());
-
-    /// <summary>
-    /// Raises the view's events with this view as sender. A name missing from the scope makes Find
-    /// return null and the access throw.
-    /// </summary>
-    private void WireUp()
-    {
-        this.Find<Button>("AddMenuBtn")!.Click += (_, e) => OnAddMenuClicked?.Invoke(this, e);
-        this.Find<Button>("ShareFolderBtn")!.Click += (_, e) => OnShareFolderClicked?.Invoke(this, e);
-        this.Find<Button>("JoinShareBtn")!.Click += (_, e) => OnJoinShareClicked?.Invoke(this, e);
-
-        this.Find<Button>("NewVersionBtn")!.Click += (_, e) => OnNewVersion?.Invoke(this, e);
-        this.Find<Button>("DownloadBtn")!.Click += (_, e) => OnDownloadClicked?.Invoke(this, e);
-        // This button also opens the confirmation flyout, so this event fires before the user
-        // confirms the deletion.
-        this.Find<Button>("DeleteVersionBtn")!.Click += (_, e) => OnDeleteClicked?.Invoke(this, e);
-    }
 }

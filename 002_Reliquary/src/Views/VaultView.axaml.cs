@@ -22,9 +22,9 @@ public partial class VaultView : UserControl
     public VaultView()
     {
         InitializeComponent();
-        // The flyout is read once here. It stays null if the attached flyout is not a Flyout, and
+        // The flyout is read once here. It stays null if the button's flyout is not a Flyout, and
         // the Hide call below then does nothing.
-        _deleteVersionFlyout = FlyoutBase.GetAttachedFlyout(this.FindControl<Button>("DeleteVersionBtn")) as Flyout;
+        _deleteVersionFlyout = this.FindControl<Button>("DeleteVersionBtn").Flyout as Flyout;
 
         this.FindControl<Button>("NewVersionBtn").Click += OnNewVersion;
         this.FindControl<Button>("DownloadBtn").Click += OnDownload;
