@@ -727,10 +727,10 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
     {
         if (row == null || row.IsCurrent || !RepoPresent()) return;
         // For a remote row the first path segment is dropped, so "origin/feature/x" becomes the
-        // local branch "feature/x", which is created and checked out.
+        // local branch "feature/x": git checkout creates it tracking the remote one (or switches to
+        // it when it already exists).
         var name = row.IsRemote && row.Name.Contains('/') ? row.Name[(row.Name.IndexOf('/') + 1)..] : row.Name;
-        if (row.IsRemote) await _repo.CreateBranchAsync(name, checkout: true);
-        else await _repo.CheckoutAsync(name);
+        await _repo.CheckoutAsync(name);
         _unchecked.Clear(); // набор файлов другой — снимать у него чужие флаги нечего
         await RefreshAsync();
     });
