@@ -17,8 +17,9 @@ public partial class RepoPaneView : UserControl
 
     private async void OnTabChanged(object? sender, SelectionChangedEventArgs e)
     {
-        // Without a RepoPaneViewModel DataContext, the switch is neither recorded nor loaded.
-        if (Vm is not { } vm || sender is not TabControl tc) return;
+        // Without a RepoPaneViewModel DataContext, the switch is neither recorded nor loaded; the
+        // selection changes of the lists inside the tabs bubble up here too and are not a switch.
+        if (Vm is not { } vm || e.Source is not TabControl tc) return;
         // Recorded before awaiting, so ActiveTab matches the selection while a load runs.
         vm.ActiveTab = tc.SelectedIndex;
         // Index 0 (changes) loads nothing here.

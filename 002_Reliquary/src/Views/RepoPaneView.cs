@@ -237,6 +237,7 @@ public partial class RepoPaneView : UserControl
 					{
 						Children =
 						{
+							ChangesList,
 							new StackPanel
 							{
 								[!Visual.IsVisibleProperty] = new Binding("!HasChanges"),
@@ -262,7 +263,6 @@ public partial class RepoPaneView : UserControl
 									},
 								},
 							},
-							ChangesList,
 						},
 					},
 				},
@@ -368,6 +368,7 @@ public partial class RepoPaneView : UserControl
 					{
 						Children =
 						{
+							IssuesList,
 							new StackPanel
 							{
 								[!Visual.IsVisibleProperty] = new Binding("!Issues.Count"),
@@ -393,7 +394,6 @@ public partial class RepoPaneView : UserControl
 									},
 								},
 							},
-							IssuesList,
 						},
 					},
 				},
