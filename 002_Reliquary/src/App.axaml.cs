@@ -19,11 +19,7 @@ public partial class App : Application
             var svc = AppServices.Load();
             svc.Theme = new AvaloniaThemeApplier();
             svc.ApplyTheme();
-            var vm = new MainWindowViewModel(svc);
-            desktop.MainWindow = new MainWindow { DataContext = vm };
-            _ = vm.LoadActiveReposAsync();
-            _ = vm.LoadMeAsync();
-            _ = vm.MaybeCheckUpdatesOnLaunchAsync();
+            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel(svc) };
         }
         base.OnFrameworkInitializationCompleted();
     }

@@ -1,10 +1,14 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Threading;
+using Reliquary.Core;
 using Reliquary.ViewModels;
 
 namespace Reliquary.Views;
@@ -14,6 +18,113 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         BuildLayout();
+
+        // Своей рамки у окна нет: заголовок двигает окно, двойной щелчок разворачивает.
+        this.FindControl<Border>("TitleBar")!.PointerPressed += (_, e) =>
+        {
+            if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+            if (e.ClickCount == 2) ToggleMaximized();
+            else BeginMoveDrag(e);
+        };
+        this.FindControl<Button>("MinBtn")!.Click += (_, _) => WindowState = WindowState.Minimized;
+        this.FindControl<Button>("MaxBtn")!.Click += (_, _) => ToggleMaximized();
+        this.FindControl<Button>("CloseBtn")!.Click += (_, _) => Close();
+        this.FindControl<Button>("RefreshBtn")!.Click += (_, _) => Vm.ActiveRepo?.RefreshNowCommand.Execute(null);
+
+        this.FindControl<Button>("CloneBtn")!.Click += OnClone;
+        this.FindControl<Button>("EmptyCloneBtn")!.Click += OnClone;
+        this.FindControl<Button>("NewBtn")!.Click += OnNew;
+        this.FindControl<Button>("EmptyNewBtn")!.Click += OnNew;
+        this.FindControl<Button>("AddFolderBtn")!.Click += (_, _) =>
+            ShowDialogAndSelect(new AddFolderWindow(Vm.Services), w => ((AddFolderViewModel)w.DataContext!).Adopted);
+        this.FindControl<Button>("ManageBtn")!.Click += OnManage;
+        this.FindControl<MenuItem>("ManageMi")!.Click += OnManage;
+
+        this.FindControl<MenuItem>("OpenSiteMi")!.Click += (_, _) =>
+        {
+            try
+            {
+                if (Vm.ActiveSiteUrl.Length > 0) Process.Start(new ProcessStartInfo(Vm.ActiveSiteUrl) { UseShellExecute = true });
+            }
+            catch { /* не критично */ }
+        };
+        this.FindControl<MenuItem>("UpdateMi")!.Click += (_, _) => Vm.CheckForUpdatesCommand.Execute(null);
+        this.FindControl<MenuItem>("UpdateOnLaunchMi")!.Bind(MenuItem.IsCheckedProperty, new Binding("CheckUpdatesOnLaunch") { Mode = BindingMode.TwoWay });
+        this.FindControl<MenuItem>("ThemeAutoMi")!.Click += (_, _) => SetTheme("auto");
+        this.FindControl<MenuItem>("ThemeLightMi")!.Click += (_, _) => SetTheme("light");
+        this.FindControl<MenuItem>("ThemeDarkMi")!.Click += (_, _) => SetTheme("dark");
+
+        // Ветки читаются, когда открывается список; выбор строки — checkout.
+        var branchList = this.FindControl<ListBox>("BranchList")!;
+        var branchBtn = this.FindControl<Button>("BranchBtn")!;
+        branchBtn.Flyout!.Opened += (_, _) => Vm.ActiveRepo?.LoadBranchesCommand.Execute(null);
+        branchList.SelectionChanged += (_, _) =>
+        {
+            if (branchList.SelectedItem is not BranchRowViewModel row) return;
+            branchList.SelectedItem = null;
+            branchBtn.Flyout.Hide();
+            if (!row.IsCurrent) Vm.ActiveRepo?.CheckoutCommand.Execute(row);
+        };
+
+        var remove = new MenuItem { Header = "Убрать из списка" };
+        remove.Click += (_, _) => Vm.RemoveCloneFromListCommand.Execute(null);
+        this.FindControl<ListBox>("RepoList")!.ContextMenu = new ContextMenu { Items = { remove } };
+
+        // Раз в секунду — секундомер стадии переносов, раз в 5 секунд — тихое обновление репозитория.
+        var ticks = 0;
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += (_, _) =>
+        {
+            Vm.Transfers.Tick();
+            if (++ticks % 5 == 0 && Vm.ActiveRepo is { } repo) _ = repo.AutoRefreshAsync();
+        };
+
+        Opened += (_, _) =>
+        {
+            _ = Vm.LoadActiveReposAsync();
+            _ = Vm.LoadMeAsync();
+            _ = Vm.MaybeCheckUpdatesOnLaunchAsync();
+            timer.Start();
+        };
+        Activated += (_, _) => Vm.SyncClonesWithDisk();
+        Closing += (_, e) => e.Cancel = Vm.BlockCloseForTransfers();
+        Closed += (_, _) => timer.Stop();
+    }
+
+    private MainWindowViewModel Vm => (MainWindowViewModel)DataContext!;
+
+    private void ToggleMaximized() =>
+        WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+
+    private void SetTheme(string theme)
+    {
+        Vm.Services.Config.Theme = theme;
+        Vm.Services.Config.Save();
+        Vm.Services.ApplyTheme();
+    }
+
+    private void OnClone(object? s, RoutedEventArgs e) =>
+        ShowDialogAndSelect(new CloneWindow(Vm.Services), w => ((CloneViewModel)w.DataContext!).Cloned);
+
+    private void OnNew(object? s, RoutedEventArgs e) =>
+        ShowDialogAndSelect(new NewRepoWindow(Vm.Services), w => ((NewRepoViewModel)w.DataContext!).Cloned);
+
+    private void OnManage(object? s, RoutedEventArgs e) => ShowDialogAndSelect(new ServersWindow(Vm.Services), _ => null);
+
+    /// <summary>
+    /// После диалога список серверов и клонов перечитывается из конфига; новый клон (или прежний
+    /// выбранный) выбирается снова.
+    /// </summary>
+    private async void ShowDialogAndSelect(Window dialog, Func<Window, CloneRef?> made)
+    {
+        var keep = Vm.SelectedClone?.Model.Path;
+        await dialog.ShowDialog(this);
+        Vm.RebuildServers();
+        Vm.RebuildClones();
+        var path = made(dialog)?.Path ?? keep;
+        Vm.SelectedClone = Vm.Clones.FirstOrDefault(c => c.Path == path);
+        _ = Vm.LoadActiveReposAsync();
+        _ = Vm.LoadMeAsync();
     }
 
     /// <summary>
