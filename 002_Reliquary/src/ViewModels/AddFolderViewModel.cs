@@ -36,6 +36,9 @@ public sealed partial class AddFolderViewModel : ViewModelBase {
     _clone = new CloneService(svc);
     foreach (var s in svc.Config.Servers) Servers.Add(s);
     SelectedServer = svc.Config.Active ?? Servers.FirstOrDefault();
+    // CanAdopt also reads Busy, which the base class raises: after InspectFolder the name is
+    // filled while busy, so the button would stay disabled without this.
+    PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Busy)) OnPropertyChanged(nameof(CanAdopt)); };
   }
   /// <summary>
   ///   Прогресс push в реальном времени: строки git разбираются через GitProgress.

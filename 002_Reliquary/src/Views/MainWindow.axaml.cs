@@ -118,6 +118,7 @@ public partial class MainWindow : Window
     private async void ShowDialogAndSelect(Window dialog, Func<Window, CloneRef?> made)
     {
         var keep = Vm.SelectedClone?.Model.Path;
+        this.FindControl<Button>("RepoBtn")!.Flyout!.Hide();
         await dialog.ShowDialog(this);
         Vm.RebuildServers();
         Vm.RebuildClones();

@@ -155,8 +155,11 @@ public sealed class ServerJobsTests(ServerFixture f)
 
         // A plain folder: init, the repo is created on the server, nothing to push yet.
         var vm = new AddFolderViewModel(svc) { LocalPath = folder };
+        var enabled = false;
+        vm.PropertyChanged += (_, e) => enabled = e.PropertyName == nameof(vm.CanAdopt) ? vm.CanAdopt : enabled;
         await vm.InspectFolderCommand.ExecuteAsync(null);
         Assert.Equal("notes", vm.Name);
+        Assert.True(enabled, "«Добавить» включается, когда осмотр папки кончился");
         Assert.False(vm.HasCommits);
         await vm.AdoptCommand.ExecuteAsync(null);
         Assert.True(vm.Adopted is not null, vm.Error);
