@@ -5,6 +5,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -19,13 +20,20 @@ public partial class MainWindow : Window
     {
         BuildLayout();
 
-        // Своей рамки у окна нет: заголовок двигает окно, двойной щелчок разворачивает.
-        this.FindControl<Border>("TitleBar")!.PointerPressed += (_, e) =>
+        // Своей рамки у окна нет: заголовок двигает окно, двойной щелчок разворачивает. Двигать
+        // начинаем с первым движением нажатой мыши: захват оконного менеджера сразу по нажатию
+        // съел бы второй щелчок. Прозрачный фон — чтобы мышь ловили и пустые места заголовка.
+        var titleBar = this.FindControl<Border>("TitleBar")!;
+        titleBar.Background = Brushes.Transparent;
+        PointerPressedEventArgs? press = null;
+        titleBar.PointerPressed += (_, e) =>
         {
-            if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
-            if (e.ClickCount == 2) ToggleMaximized();
-            else BeginMoveDrag(e);
+            var left = e.GetCurrentPoint(this).Properties.IsLeftButtonPressed;
+            press = left && e.ClickCount == 1 ? e : null;
+            if (left && e.ClickCount == 2) ToggleMaximized();
         };
+        titleBar.PointerMoved += (_, _) => { if (press is { } p) { press = null; BeginMoveDrag(p); } };
+        titleBar.PointerReleased += (_, _) => press = null;
         this.FindControl<Button>("MinBtn")!.Click += (_, _) => WindowState = WindowState.Minimized;
         this.FindControl<Button>("MaxBtn")!.Click += (_, _) => ToggleMaximized();
         this.FindControl<Button>("CloseBtn")!.Click += (_, _) => Close();
