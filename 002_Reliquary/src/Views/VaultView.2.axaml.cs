@@ -229,6 +229,7 @@ public partial class VaultView : UserControl
 
         var createFolderItem = new MenuItem
         {
+            StaysOpenOnClick = true,
             Header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,

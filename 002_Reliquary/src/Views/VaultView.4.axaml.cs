@@ -62,7 +62,7 @@ namespace Reliquary.Views
             var renameButton = new Button { Content = "Переименовать" };
             renameButton.Click += OnRowRename;
             renamePanel.Children.Add(renameButton);
-            menu.Items.Add(new MenuItem { Header = renamePanel });
+            menu.Items.Add(new MenuItem { Header = renamePanel, StaysOpenOnClick = true });
 
             // Move: target folder id + confirm button
             var movePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -71,7 +71,7 @@ namespace Reliquary.Views
             var moveButton = new Button { Content = "Переместить" };
             moveButton.Click += OnRowMove;
             movePanel.Children.Add(moveButton);
-            menu.Items.Add(new MenuItem { Header = movePanel });
+            menu.Items.Add(new MenuItem { Header = movePanel, StaysOpenOnClick = true });
 
             menu.Items.Add(new Separator());
 
@@ -85,7 +85,7 @@ namespace Reliquary.Views
             deleteButton.Classes.Add("danger");
             deleteButton.Click += OnRowDelete;
             deletePanel.Children.Add(deleteButton);
-            menu.Items.Add(new MenuItem { Header = deletePanel });
+            menu.Items.Add(new MenuItem { Header = deletePanel, StaysOpenOnClick = true });
 
             var texts = new StackPanel { Spacing = 1 };
             Grid.SetColumn(texts, 0);
