@@ -73,12 +73,10 @@ public sealed class GitRepo
                     branch = "(detached)";
                     continue;
                 }
+                // A fresh repository still has a branch name and no counts; a clone of an empty
+                // repository also names its upstream ("...origin/main [gone]"), parsed below.
                 if (info.StartsWith("No commits yet on "))
-                {
-                    // A fresh repository still has a branch name but no upstream and no counts.
-                    branch = info["No commits yet on ".Length..].Trim();
-                    continue;
-                }
+                    info = info["No commits yet on ".Length..];
                 var dots = info.IndexOf("...", StringComparison.Ordinal);
                 // No "..." means a local branch without an upstream, so upstream stays null and
                 // counts stay 0.

@@ -34,6 +34,8 @@ public class GitRepoTests
         var fresh = GitRepo.ParseStatus("## No commits yet on main\0");
         Assert.Equal("main", fresh.Branch);
         Assert.True(fresh.Clean);
+        var emptyClone = GitRepo.ParseStatus("## No commits yet on main...origin/main [gone]\0");
+        Assert.Equal(("main", null), (emptyClone.Branch, emptyClone.Upstream));
     }
 
     [Fact]
