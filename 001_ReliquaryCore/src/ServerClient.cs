@@ -225,11 +225,11 @@ public sealed class ServerClient : IDisposable
         await EnsureOkAsync(resp, ct);
     }
 
-    Task<HttpResponseMessage> SendRawAsync(HttpMethod method, string path, object? body, CancellationToken ct)
+    async Task<HttpResponseMessage> SendRawAsync(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        var req = new HttpRequestMessage(method, path);
+        using var req = new HttpRequestMessage(method, path);
         if (body is not null) req.Content = JsonContent.Create(body, body.GetType(), options: ReliquaryApiJson.Options);
-        return _http.SendAsync(req, ct);
+        return await _http.SendAsync(req, ct);
     }
 
     static async Task<T> ReadAsync<T>(HttpResponseMessage resp, CancellationToken ct)
