@@ -229,7 +229,9 @@ public partial class VaultView : UserControl
 
         var createFolderItem = new MenuItem
         {
+            // Not focusable: a selected menu item takes the focus from the name box in its header.
             StaysOpenOnClick = true,
+            Focusable = false,
             Header = new StackPanel
             {
                 Orientation = Orientation.Horizontal,

@@ -55,14 +55,15 @@ namespace Reliquary.Views
             folderSeparator.Bind(Visual.IsVisibleProperty, new Binding("IsFolder"));
             menu.Items.Add(folderSeparator);
 
-            // Rename: name box + confirm button
+            // Rename: name box + confirm button. The items that hold a box are not focusable, or the
+            // selected item would take the focus from the box.
             var renamePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
             var renameBox = new TextBox { Width = 130 };
             renamePanel.Children.Add(renameBox);
             var renameButton = new Button { Content = "Переименовать" };
             renameButton.Click += OnRowRename;
             renamePanel.Children.Add(renameButton);
-            menu.Items.Add(new MenuItem { Header = renamePanel, StaysOpenOnClick = true });
+            menu.Items.Add(new MenuItem { Header = renamePanel, StaysOpenOnClick = true, Focusable = false });
 
             // Move: target folder id + confirm button
             var movePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -71,7 +72,7 @@ namespace Reliquary.Views
             var moveButton = new Button { Content = "Переместить" };
             moveButton.Click += OnRowMove;
             movePanel.Children.Add(moveButton);
-            menu.Items.Add(new MenuItem { Header = movePanel, StaysOpenOnClick = true });
+            menu.Items.Add(new MenuItem { Header = movePanel, StaysOpenOnClick = true, Focusable = false });
 
             menu.Items.Add(new Separator());
 
@@ -85,7 +86,7 @@ namespace Reliquary.Views
             deleteButton.Classes.Add("danger");
             deleteButton.Click += OnRowDelete;
             deletePanel.Children.Add(deleteButton);
-            menu.Items.Add(new MenuItem { Header = deletePanel, StaysOpenOnClick = true });
+            menu.Items.Add(new MenuItem { Header = deletePanel, StaysOpenOnClick = true, Focusable = false });
 
             var texts = new StackPanel { Spacing = 1 };
             Grid.SetColumn(texts, 0);

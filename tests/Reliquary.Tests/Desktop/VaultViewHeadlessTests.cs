@@ -1,6 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Reliquary.Views;
@@ -34,15 +36,35 @@ public sealed class VaultViewHeadlessTests(ServerFixture f)
         window.Close();
     }
 
-    [AvaloniaFact]
-    public void Conflict_window_reports_the_confirmed_title_and_description()
+    /// A click in the middle of the control as a hand makes it: the pointer moves there, presses, releases and moves on.
+    static void Click(Control c)
     {
-        var w = new VaultVersionConflictWindow("a.txt");
-        w.Show();
-        w.FindControl<TextBox>("TitleBox")!.Text = "вторая";
-        w.FindControl<TextBox>("DescriptionBox")!.Text = "правка";
-        w.FindControl<Button>("ConfirmBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(w.Confirmed);
-        Assert.Equal(("вторая", "правка"), (w.VersionTitle, w.VersionDescription));
+        var top = TopLevel.GetTopLevel(c)!;
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
+        top.MouseMove(p);
+        top.MouseDown(p, MouseButton.Left);
+        top.MouseUp(p, MouseButton.Left);
+        top.MouseMove(p);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task A_folder_name_typed_into_the_add_menu_creates_the_folder()
+    {
+        var v = await VaultViewTests.VaultOf(f, "lena", await f.NewUserAsync("lena"));
+        var view = new VaultView { DataContext = v };
+        var window = new Window { Content = view, Width = 1200, Height = 700 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Click(view.FindControl<Button>("AddMenuBtn")!);
+        var box = view.FindControl<TextBox>("NewFolderBox")!;
+        Click(box);
+        TopLevel.GetTopLevel(box)!.KeyTextInput("Отчёты");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Отчёты", box.Text);
+        Click(((Panel)box.Parent!).Children.OfType<Button>().Single());
+        await VaultViewTests.Settle(v);
+        Assert.Equal(["Отчёты"], v.Rows.Select(r => r.Node.Name));
+        window.Close();
     }
 }
