@@ -126,9 +126,17 @@ public partial class MainWindow : Window
     private async void ShowDialogAndSelect(Window dialog, Func<Window, CloneRef?> made)
     {
         var keep = Vm.SelectedClone?.Model.Path;
+        var server = Vm.Services.Config.ActiveServerId;
         this.FindControl<Button>("RepoBtn")!.Flyout!.Hide();
         await dialog.ShowDialog(this);
         Vm.RebuildServers();
+        // A server made active in the dialog goes through the same switch as a pick in the toolbar;
+        // the rebuild already holds it, so the choice is set again through null.
+        if (Vm.Services.Config.ActiveServerId != server && Vm.ActiveServer is { } active)
+        {
+            Vm.ActiveServer = null;
+            Vm.ActiveServer = active;
+        }
         Vm.RebuildClones();
         var path = made(dialog)?.Path ?? keep;
         Vm.SelectedClone = Vm.Clones.FirstOrDefault(c => c.Path == path);

@@ -57,7 +57,7 @@ public class MainWindowStartTests
 
     static void Click(Control c) => c.RaiseEvent(new RoutedEventArgs(c is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
-    static void Until(Func<bool> done, string what)
+    internal static void Until(Func<bool> done, string what)
     {
         for (var i = 0; i < 500 && !done(); i++) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
         Assert.True(done(), what);

@@ -5,6 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Reliquary.Core;
+using Reliquary.Shared.Services;
+using Reliquary.ViewModels;
 using Reliquary.Views;
 
 namespace Reliquary.Tests.Desktop;
@@ -36,15 +39,16 @@ public sealed class VaultViewHeadlessTests(ServerFixture f)
         window.Close();
     }
 
-    /// A click in the middle of the control as a hand makes it: the pointer moves there, presses, releases and moves on.
+    /// A click near the control's left edge (a window may cut off its right part) as a hand makes it: the
+    /// pointer moves there, presses, releases and moves on (unless the click closed the window).
     static void Click(Control c)
     {
         var top = TopLevel.GetTopLevel(c)!;
-        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), top)!.Value;
+        var p = c.TranslatePoint(new Point(Math.Min(c.Bounds.Width / 2, 10), c.Bounds.Height / 2), top)!.Value;
         top.MouseMove(p);
         top.MouseDown(p, MouseButton.Left);
         top.MouseUp(p, MouseButton.Left);
-        top.MouseMove(p);
+        if (top.IsVisible) top.MouseMove(p);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -65,6 +69,33 @@ public sealed class VaultViewHeadlessTests(ServerFixture f)
         Click(((Panel)box.Parent!).Children.OfType<Button>().Single());
         await VaultViewTests.Settle(v);
         Assert.Equal(["Отчёты"], v.Rows.Select(r => r.Node.Name));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_server_made_active_in_the_servers_window_shows_its_vault()
+    {
+        var dir = f.NewDir();
+        var svc = new AppServices(AppConfig.LoadFrom(dir), new FileSecretStore(dir), locateGit: false);
+        svc.StoreToken(new ServerRef { Id = "s1", Url = f.Url, Name = "первый" }, ServerFixture.Login, f.Token);
+        // The same stand-in under another host name: a second server with its own token.
+        var second = new ServerRef { Id = "s2", Url = f.Url.Replace("127.0.0.1", "localhost"), Name = "второй" };
+        svc.StoreToken(second, "mira", await f.NewUserAsync("mira"));
+        svc.Config.ActiveServerId = "s1";
+        var vm = new MainWindowViewModel(svc);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Click(window.GetVisualDescendants().OfType<Button>().Single(b => (string?)ToolTip.GetTip(b) == "Хранилище"));
+        Assert.Equal("s1", vm.Vault?.Server.Id);
+
+        Click(window.FindControl<Button>("MenuBtn")!);
+        Click(window.FindControl<MenuItem>("ManageMi")!);
+        var dialog = window.OwnedWindows.OfType<ServersWindow>().Single();
+        Click(dialog.GetVisualDescendants().OfType<ListBoxItem>().ElementAt(1));
+        Click(dialog.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == "Сделать активным"));
+        Click(dialog.FindControl<Button>("CloseBtn")!);
+        MainWindowStartTests.Until(() => vm.Vault?.Server.Id == "s2", "хранилище второго сервера");
+        Assert.Same(vm.Vault, window.GetVisualDescendants().OfType<VaultView>().Single(v => v.IsEffectivelyVisible).DataContext);
         window.Close();
     }
 }
