@@ -248,7 +248,7 @@ public sealed class ServerClient : IDisposable
             !string.IsNullOrEmpty(err?.Message) ? err.Message : $"{(int)resp.StatusCode} {resp.ReasonPhrase}");
     }
 
-    /// Тело уходит потоком с отчётом Uploading; когда отправлен последний байт —
+    /// Тело уходит потоком с отчётом CloudUploading; когда отправлен последний байт —
     /// ServerProcessing, пока сервер проверяет и сохраняет.
     async Task<T> UploadAsync<T>(string path, IUploadSource source, IProgress<TransferProgress>? progress, CancellationToken ct)
     {
@@ -286,13 +286,13 @@ public sealed class ServerClient : IDisposable
         {
             var buf = new byte[BufferSize];
             long done = 0;
-            progress?.Report(new TransferProgress(TransferPhase.Uploading, 0, length));
+            progress?.Report(new TransferProgress(TransferPhase.CloudUploading, 0, length));
             int n;
             while ((n = await source.ReadAsync(buf)) > 0)
             {
                 await stream.WriteAsync(buf.AsMemory(0, n));
                 done += n;
-                progress?.Report(new TransferProgress(TransferPhase.Uploading, done, length));
+                progress?.Report(new TransferProgress(TransferPhase.CloudUploading, done, length));
             }
             progress?.Report(new TransferProgress(TransferPhase.ServerProcessing, done, length));
         }
