@@ -45,6 +45,12 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         var repo = await c.CreateRepoAsync(new CreateRepoRequest("mobile-browse"));
         await c.CreateRepoAsync(new CreateRepoRequest("mobile-empty"));
         await SeedAsync(repo.CloneUrl);
+        var big = await c.CreateRepoAsync(new CreateRepoRequest("mobile-big"));
+        var w = f.NewDir();
+        File.WriteAllText(Path.Combine(w, "README.md"), new string('x', (1 << 20) + 1));
+        foreach (var args in new string[][] { ["init", "-q"], ["add", "."], ["commit", "-qm", "big"],
+                     [.. f.Credentials(f.Token), "push", "-q", big.CloneUrl, "HEAD:main"] })
+            Assert.True((await f.Git.RunAsync(w, args)).Ok);
         await c.CreateIssueAsync("alice", "mobile-browse", new CreateIssueRequest("Открытая", "Текст *задачи*"));
         await c.CreateIssueAsync("alice", "mobile-browse", new CreateIssueRequest("Закрытая"));
         await c.PatchIssueAsync("alice", "mobile-browse", 2, new PatchIssueRequest(State: "closed"));
@@ -63,6 +69,13 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         shell.OpenRepo(shell.ActiveRepos.Single(r => r.Name == "mobile-empty"));
         var empty = Top<RepoPageViewModel>(shell);
         await Phone.Until(() => empty.IsEmpty, "пустой репозиторий");
+        shell.Back();
+
+        // A README over the server's limit comes without text: the page still shows the repo.
+        shell.OpenRepo(shell.ActiveRepos.Single(r => r.Name == "mobile-big"));
+        var bigPage = Top<RepoPageViewModel>(shell);
+        await bigPage.LoadCommand.ExecutionTask!;
+        Assert.True(bigPage.ReadmeTooLarge && bigPage.Error is null, bigPage.Error);
         shell.Back();
 
         // README as markdown blocks.

@@ -92,10 +92,11 @@ public sealed partial class RepoPageViewModel : RepoPageBase
             Readme = rm;
             ReadmeBlocks.Clear();
             ReadmePlain = "";
-            // Markdown goes to blocks; anything else, or empty markdown, is shown as plain text.
-            if (rm.IsMarkdown && rm.Text.Length > 0)
+            // Markdown goes to blocks; anything else, or empty markdown, is shown as plain text. A
+            // README over the server's limit comes without text.
+            if (rm.IsMarkdown && rm.Text is { Length: > 0 })
                 foreach (var b in MarkdownLite.Parse(rm.Text)) ReadmeBlocks.Add(b);
-            else ReadmePlain = rm.Text;
+            else ReadmePlain = rm.Text ?? "";
             Notify();
         }
         finally { c.Dispose(); }
