@@ -107,11 +107,12 @@ public static class ServerApp
         }
     }
 
-    /// Всё под /api, кроме входа и регистрации, требует Authorization: Bearer <token>.
+    /// Всё под /api, кроме входа, регистрации и feed настольной программы, требует Authorization: Bearer <token>.
     static Task Authenticate(HttpContext c, Func<Task> next)
     {
         var path = c.Request.Path.Value ?? "";
-        if (!path.StartsWith("/api/") || path is "/api/auth/login/token" or "/api/auth/register") return next();
+        if (!path.StartsWith("/api/") || path is "/api/auth/login/token" or "/api/auth/register"
+            || path.StartsWith("/api/clients/desktop/")) return next();
         var h = c.Request.Headers.Authorization.ToString();
         var user = h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
             ? c.RequestServices.GetRequiredService<Store>().UserByToken(h[7..].Trim()) : null;
@@ -166,12 +167,17 @@ public static class ServerApp
         });
 
         app.MapGet("api/clients/{file}", (string file, Store st) =>
-        {
-            var path = Path.Combine(st.ClientsDir, Path.GetFileName(file));
-            if (file != Path.GetFileName(file) || file == "manifest.json" || !File.Exists(path))
-                throw new ApiFail(404, "not_found", "нет такого файла");
-            return Results.File(path, "application/octet-stream", file);
-        });
+            file == "manifest.json" ? throw new ApiFail(404, "not_found", "нет такого файла") : ClientFile(st.ClientsDir, file));
+        // Feed Velopack настольной программы: файлы <data>/clients/desktop/ как они лежат, без токена.
+        app.MapGet("api/clients/desktop/{file}", (string file, Store st) => ClientFile(Path.Combine(st.ClientsDir, "desktop"), file));
+    }
+
+    static IResult ClientFile(string dir, string file)
+    {
+        var path = Path.Combine(dir, Path.GetFileName(file));
+        if (file != Path.GetFileName(file) || !File.Exists(path))
+            throw new ApiFail(404, "not_found", "нет такого файла");
+        return Results.File(path, "application/octet-stream", file);
     }
 
     /// Самоподписанный сертификат: делается один раз и лежит в <data>/tls/server.pfx (+ server.crt в PEM).

@@ -374,7 +374,7 @@ public static class VaultApi
                 var s = new ShareRec { Id = st.NextId(), NodeId = n.Id, TokenHash = Store.Hash(token), CreatedBy = u.Login, CreatedAt = now };
                 st.S.Shares.Add(s);
                 st.Save();
-                return Results.Json(ShareOf(s, token, ServerApp.BaseUrl(c) + "/vault/join?token=" + token), statusCode: 201);
+                return Results.Json(ShareOf(s, token, ServerApp.BaseUrl(c) + "/vault/accept?token=" + token), statusCode: 201);
             }
         });
 
