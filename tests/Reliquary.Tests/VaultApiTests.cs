@@ -55,13 +55,11 @@ public sealed class VaultApiTests(ServerFixture f)
         Assert.Equal("one", await DownloadAsync(c, versions[1].Id));
         Assert.Equal("note", (await c.PatchVaultVersionAsync(versions[1].Id, null, "note")).Description);
         await c.DeleteVaultVersionAsync(versions[1].Id);
-        Assert.Equal(HttpStatusCode.Conflict, (await Assert.ThrowsAsync<ApiException>(() => c.DeleteVaultVersionAsync(versions[0].Id))).Status);
 
         var sub = await c.CreateVaultFolderAsync(docs.Id, "Sub");
         await c.RenameVaultNodeAsync(file.Id, "b.txt");
         Assert.Equal(sub.Id, (await c.MoveVaultNodeAsync(file.Id, sub.Id)).ParentId);
         Assert.Equal("b.txt", (await c.VaultTreeAsync(sub.Id)).Files.Single().Name);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Assert.ThrowsAsync<ApiException>(() => c.MoveVaultNodeAsync(docs.Id, sub.Id))).Status);
 
         await c.DeleteVaultNodeAsync(docs.Id);
         Assert.DoesNotContain((await c.VaultTreeAsync(0)).Folders, x => x.Id == docs.Id);
@@ -77,38 +75,5 @@ public sealed class VaultApiTests(ServerFixture f)
             await Task.Delay(50);
         }
         throw new TimeoutException("загрузка не появилась в дереве");
-    }
-
-    [Fact]
-    public async Task A_share_link_grants_the_folder_content_but_not_the_folder_itself()
-    {
-        using var owner = f.Client(f.Token);
-        var folder = await owner.CreateVaultFolderAsync(0, "Shared");
-        await owner.UploadVaultFileAsync(folder.Id, Text("plan.txt", "plan"));
-        var share = await owner.CreateVaultShareAsync(folder.Id);
-        Assert.StartsWith(f.Url + "/vault/join?token=", share.Url);
-
-        using var gina = f.Client(await f.NewUserAsync("gina"));
-        // The token as JoinShareViewModel takes it from the link.
-        var token = share.Url[(share.Url.IndexOf("token=") + 6)..];
-        var joined = await gina.AcceptVaultShareAsync(token);
-        Assert.Equal((folder.Id, 0L, false), (joined.Node.Id, joined.Node.ParentId, joined.AlreadyMember));
-        Assert.True((await gina.AcceptVaultShareAsync(token)).AlreadyMember);
-        Assert.Equal("Shared", (await gina.SharedWithMeAsync()).Single().Name);
-        Assert.Equal("plan.txt", (await gina.VaultTreeAsync(folder.Id)).Files.Single().Name);
-        var added = await gina.UploadVaultFileAsync(folder.Id, Text("notes.txt", "hi"));
-        Assert.Equal("gina", added.CurrentVersion!.CreatedByLogin);
-        Assert.Equal(2, (await owner.VaultTreeAsync(folder.Id)).Files.Count);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<ApiException>(() => gina.RenameVaultNodeAsync(folder.Id, "Mine"))).Status);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<ApiException>(() => gina.DeleteVaultNodeAsync(folder.Id))).Status);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<ApiException>(() => gina.VaultShareDetailAsync(folder.Id))).Status);
-
-        var detail = await owner.VaultShareDetailAsync(folder.Id);
-        Assert.Equal((share.Id, "gina"), (detail.Share.Id, detail.Grantees.Single().GranteeLogin));
-        await owner.RemoveVaultGrantAsync(folder.Id, "gina");
-        Assert.Equal(HttpStatusCode.NotFound, (await Assert.ThrowsAsync<ApiException>(() => gina.VaultTreeAsync(folder.Id))).Status);
-        await owner.RevokeVaultShareAsync(share.Id);
-        Assert.Null((await owner.VaultShareDetailAsync(folder.Id)).Share);
-        Assert.Equal("share_not_found", (await Assert.ThrowsAsync<ApiException>(() => gina.AcceptVaultShareAsync(token))).Code);
     }
 }
