@@ -130,16 +130,18 @@ public partial class MainWindow : Window
         this.FindControl<Button>("RepoBtn")!.Flyout!.Hide();
         await dialog.ShowDialog(this);
         Vm.RebuildServers();
-        // A server made active in the dialog goes through the same switch as a pick in the toolbar;
-        // the rebuild already holds it, so the choice is set again through null.
+        Vm.RebuildClones();
+        var path = made(dialog)?.Path ?? keep;
+        Vm.SelectedClone = Vm.Clones.FirstOrDefault(c => c.Path == path);
+        // A server made active in the dialog goes through the same switch as a pick in the toolbar,
+        // which loads its repos and profile; the rebuild already holds it, so it is set again
+        // through null.
         if (Vm.Services.Config.ActiveServerId != server && Vm.ActiveServer is { } active)
         {
             Vm.ActiveServer = null;
             Vm.ActiveServer = active;
+            return;
         }
-        Vm.RebuildClones();
-        var path = made(dialog)?.Path ?? keep;
-        Vm.SelectedClone = Vm.Clones.FirstOrDefault(c => c.Path == path);
         _ = Vm.LoadActiveReposAsync();
         _ = Vm.LoadMeAsync();
     }
