@@ -115,6 +115,7 @@ public sealed class ServerJobsTests(ServerFixture f)
         foreach (var (server, name) in new[] { (svc.Config.Servers[0], "desk-clone"), (https, "secure") })
         {
             var vm = new CloneViewModel(svc);
+            await (vm.LoadReposCommand.ExecutionTask ?? Task.CompletedTask);
             vm.SelectedServer = server;
             await (vm.LoadReposCommand.ExecutionTask ?? Task.CompletedTask);
             vm.SelectedRepo = vm.Repos.Single(r => r.Name == name);
