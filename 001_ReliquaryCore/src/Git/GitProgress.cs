@@ -27,7 +27,7 @@ public sealed record GitProgress(string Stage, bool Remote, int Percent,
         @"Checking out files|Unpacking objects|Finding sources|" +
         @"Filtering content|Checking connectivity):\s*" +
         @"(?:(?<pct>\d+)% \((?<cur>\d+)/(?<tot>\d+)\)|(?<cnt>\d+))?" +
-        @"(?:, (?<bytes>[\d.]+ [KMGT]?i?B)(?: \| (?<rate>[\d.]+ [KMGT]?i?B/s))?)?" +
+        @"(?:, (?<bytes>[\d.]+ (?:[KMGT]?i?B|bytes?))(?: \| (?<rate>[\d.]+ (?:[KMGT]?i?B|bytes?)/s))?)?" +
         @"(?<done>, done\.)?",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 

@@ -367,12 +367,17 @@ public sealed class GitRepo
         // answer.
         var merge = parents.Count > 1;
         var files = new List<CommitFileChange>();
+        // With -z every field ends with a NUL and paths come as they are, not quoted or escaped.
         var nsArgs = new[] { "diff-tree", "--no-commit-id", "--name-status", "-r", "-M", "-C",
-            "--root", sha };
-        var ns = await _git.OutAsync(Dir, ct, nsArgs);
-        foreach (var line in ns.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            "--root", "-z", sha };
+        var ns = (await _git.OutAsync(Dir, ct, nsArgs)).TrimEnd('\n').Split('\0');
+        for (var i = 0; i + 1 < ns.Length;)
         {
-            var f = line.Split('\t');
+            // A rename or copy takes three fields (status, old path, new path), any other change
+            // two.
+            var take = ns[i].StartsWith('C') || ns[i].StartsWith('R') ? 3 : 2;
+            var f = ns[i..Math.Min(ns.Length, i + take)];
+            i += f.Length;
             if (f.Length < 2) continue;
             var status = f[0][0];
             string? oldPath = null;

@@ -121,7 +121,17 @@ public sealed class GitRunner
         var se = p.StandardError.ReadToEndAsync(ct);
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(Timeout);
-        await p.WaitForExitAsync(cts.Token);
+        try
+        {
+            await p.WaitForExitAsync(cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            // As in RunAsync, the whole tree is killed; that also closes the pipes the readers
+            // wait on.
+            try { p.Kill(true); } catch { }
+            throw;
+        }
         return new GitResult(p.ExitCode, await so, await se);
     }
 

@@ -60,6 +60,18 @@ public class GitRepoTests
     }
 
     [Fact]
+    public async Task A_raw_git_call_past_its_timeout_is_ended_with_what_it_started()
+    {
+        using var tmp = new TempDir();
+        var marker = Path.Combine(tmp.Path, "finished");
+        var git = new GitRunner(GitRunner.Locate().GitPath) { Timeout = TimeSpan.FromMilliseconds(500) };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            git.RunRawAsync(tmp.Path, ["-c", $"alias.slow=!sleep 2 && touch '{marker}'", "slow"]));
+        await Task.Delay(3000);
+        Assert.False(File.Exists(marker));
+    }
+
+    [Fact]
     public async Task CommitSelective_refuses_an_empty_selection()
     {
         using var tmp = new TempDir();

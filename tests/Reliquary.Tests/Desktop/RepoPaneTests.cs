@@ -199,7 +199,9 @@ public sealed class RepoPaneTests(ServerFixture f) : IDisposable
         await CommitOnNewBranch(w, "feature", "f.txt", "feature work");
         await Git(w, "checkout", "main");
         Write(w, "a.txt", "a\nA\n");
-        await Git(w, "commit", "-am", "main work", "-m", "with details");
+        Write(w, "say \"hi\".txt", "hi\n");
+        await Git(w, "add", "-A");
+        await Git(w, "commit", "-m", "main work", "-m", "with details");
 
         vm.ActiveTab = 1;
         await vm.LoadHistoryCommand.ExecuteAsync(null);
@@ -219,6 +221,9 @@ public sealed class RepoPaneTests(ServerFixture f) : IDisposable
         Assert.Contains("main work\n\nwith details\n", vm.CommitCardText);
         Assert.Contains("  изменён  a.txt\n", vm.CommitCardText);
         Assert.Contains("\n+A\n", vm.CommitCardText);
+        // A name that git would quote without -z comes as it is, with its diff.
+        Assert.Contains("  добавлен  say \"hi\".txt\n", vm.CommitCardText);
+        Assert.Contains("\n+hi\n", vm.CommitCardText);
     }
 
     [AvaloniaFact]
