@@ -18,9 +18,10 @@ public sealed partial class CloneViewModel : ViewModelBase
     public ObservableCollection<ServerRef> Servers { get; } = new();
     public ObservableCollection<RepoInfo> Repos { get; } = new();
 
-    [ObservableProperty] private ServerRef? _selectedServer;
-    [ObservableProperty] private RepoInfo? _selectedRepo;
-    [ObservableProperty] private string _destinationParent = "";
+    // CanClone is computed from these three and Busy, so each change raises it too.
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanClone))] private ServerRef? _selectedServer;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanClone))] private RepoInfo? _selectedRepo;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanClone))] private string _destinationParent = "";
     [ObservableProperty] private string _progress = "";
     /// <summary>Процент из git (`Receiving objects: 47%…`). &lt;0 — процент неизвестен,
     /// прогресс-бар скрыт.</summary>
@@ -50,6 +51,7 @@ public sealed partial class CloneViewModel : ViewModelBase
         _svc = svc;
         _clone = new CloneService(svc);
         foreach (var s in svc.Config.Servers) Servers.Add(s);
+        PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Busy)) OnPropertyChanged(nameof(CanClone)); };
         // This assigns the backing field, not the property, so OnSelectedServerChanged does not
         // fire here; the explicit load on the next line replaces it.
         _selectedServer = svc.Config.Active ?? Servers.FirstOrDefault();

@@ -308,6 +308,11 @@ public sealed partial class MainWindowViewModel : ShellViewModel
                 UpdateStatus = null;
             }
         }
+        catch (System.Exception ex)
+        {
+            // An unreachable or failing feed is reported here rather than escaping the command.
+            UpdateStatus = "Не удалось проверить обновления: " + ex.Message;
+        }
         finally
         {
             UpdateBusy = false;

@@ -115,12 +115,16 @@ public sealed class ServerJobsTests(ServerFixture f)
         foreach (var (server, name) in new[] { (svc.Config.Servers[0], "desk-clone"), (https, "secure") })
         {
             var vm = new CloneViewModel(svc);
+            // What a binding of the clone button to CanClone would see.
+            var canClone = new List<bool>();
+            vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.CanClone)) canClone.Add(vm.CanClone); };
             await (vm.LoadReposCommand.ExecutionTask ?? Task.CompletedTask);
             vm.SelectedServer = server;
             await (vm.LoadReposCommand.ExecutionTask ?? Task.CompletedTask);
             vm.SelectedRepo = vm.Repos.Single(r => r.Name == name);
             vm.DestinationParent = dest;
             Assert.True(vm.CanClone);
+            Assert.True(canClone.LastOrDefault());
             await vm.CloneCommand.ExecuteAsync(null);
             Assert.True(vm.Cloned is not null, vm.Error);
             Assert.True(Directory.Exists(Path.Combine(dest, name, ".git")));
