@@ -433,10 +433,15 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         // Авто-обновление зовёт метод на каждом ударе интервала — тот же дифф не пересобирается.
         if (diff == DiffText && DiffLines.Count > 0) return;
         DiffLines.Clear();
+        var inHunk = false;
         // Carriage returns are stripped so CRLF diffs split cleanly on '\n'. Empty lines become a
         // single space, so the row keeps its height.
         foreach (var ln in diff.Replace("\r", "").Split('\n'))
-            DiffLines.Add(new DiffLine(Classify(ln), ln.Length == 0 ? " " : ln));
+        {
+            // From a hunk's "@@" on, a removed "-- x" or an added "++ x" is content, not a header.
+            inHunk = ln.StartsWith("@@") || (inHunk && !ln.StartsWith("diff "));
+            DiffLines.Add(new DiffLine(Classify(ln, inHunk), ln.Length == 0 ? " " : ln));
+        }
         DiffText = diff;
     }
 
@@ -467,13 +472,13 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
     }
 
     /// <summary>Вид строки диффа: служебная, добавленная, удалённая или обычная.</summary>
-    private static string Classify(string ln)
+    private static string Classify(string ln, bool inHunk)
     {
         // The header prefixes are checked before the single '+' and '-' tests; otherwise "+++" and
         // "---" lines would be classed as an added or deleted line.
-        if (ln.StartsWith("+++") || ln.StartsWith("---") || ln.StartsWith("diff ") || ln.StartsWith("index ")
-            || ln.StartsWith("@@") || ln.StartsWith("new file") || ln.StartsWith("deleted file")
-            || ln.StartsWith("rename ") || ln.StartsWith("similarity ")) return "meta";
+        if (ln.StartsWith("@@") || (!inHunk && (ln.StartsWith("+++") || ln.StartsWith("---") || ln.StartsWith("diff ")
+            || ln.StartsWith("index ") || ln.StartsWith("new file") || ln.StartsWith("deleted file")
+            || ln.StartsWith("rename ") || ln.StartsWith("similarity ")))) return "meta";
         if (ln.StartsWith('+')) return "add";
         if (ln.StartsWith('-')) return "del";
         return "";

@@ -13,15 +13,19 @@ public static class DiffLines
         // interior blank lines are kept as unclassified entries.
         var lines = diff.Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
         var result = new List<DiffLineInfo>(lines.Length);
+        // From a hunk's "@@" on, the lines are content up to the next file's "diff " line, so a
+        // removed "-- x" or an added "++ x" is not taken for a header.
+        var inHunk = false;
         foreach (var line in lines)
         {
             // Context lines and anything unrecognised keep the empty kind.
             var kind = "";
+            inHunk = line.StartsWith("@@") || (inHunk && !line.StartsWith("diff "));
             // Header prefixes are tested before single "+" and "-", otherwise "+++" and "---" file
             // headers would count as added or removed.
-            if (line.StartsWith("+++") || line.StartsWith("---") || line.StartsWith("diff ") || line.StartsWith("index ")
-                || line.StartsWith("@@") || line.StartsWith("new file") || line.StartsWith("deleted file")
-                || line.StartsWith("rename ") || line.StartsWith("similarity "))
+            if (line.StartsWith("@@") || (!inHunk && (line.StartsWith("+++") || line.StartsWith("---")
+                || line.StartsWith("diff ") || line.StartsWith("index ") || line.StartsWith("new file")
+                || line.StartsWith("deleted file") || line.StartsWith("rename ") || line.StartsWith("similarity "))))
                 kind = "meta";
             else if (line.StartsWith("+")) kind = "added";
             else if (line.StartsWith("-")) kind = "removed";

@@ -62,7 +62,8 @@ public static class MarkdownLite
             // A blank line ends any open paragraph.
             if (line.Length == 0) { FlushPara(); i++; continue; }
             // heading
-            var h = Regex.Match(line, @"^(#{1,6})\s+(.*?)\s*#*$");
+            // A closing run of "#" counts only after a space, so "# C#" keeps its last "#".
+            var h = Regex.Match(line, @"^(#{1,6})\s+(.*?)(?:\s+#+)?\s*$");
             if (h.Success)
             {
                 FlushPara();

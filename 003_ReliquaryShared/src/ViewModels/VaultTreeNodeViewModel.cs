@@ -29,7 +29,8 @@ public sealed partial class VaultTreeNodeViewModel : ObservableObject
     public ObservableCollection<VaultTreeNodeViewModel> Children { get; } = new();
 
     /// <summary>
-    /// Only the first expand starts a load. Later expands reuse the children until Invalidate runs.
+    /// Only the first expand starts a load (or the next one, after a failed load). Later expands
+    /// reuse the children until Invalidate runs.
     /// </summary>
     partial void OnIsExpandedChanged(bool value) { if (value && !_loaded) LoadAsync(); }
 
@@ -39,10 +40,12 @@ public sealed partial class VaultTreeNodeViewModel : ObservableObject
         // The flag is set before the await, so a second call during the fetch returns at once.
         _loaded = true;
         List<VaultNodeInfo> loaded;
+        // A failed fetch leaves the placeholder and the node unloaded, so a later expand tries
+        // again.
         try { loaded = await _fetchFolders(Id); }
-        catch { loaded = new List<VaultNodeInfo>(); }
+        catch { _loaded = false; return; }
         Children.Clear();
-        foreach (var f in loaded) Children.Add(new VaultTreeNodeViewModel(f.Id, f.Name, (string)null!, _fetchFolders));
+        foreach (var f in loaded) Children.Add(new VaultTreeNodeViewModel(f.Id, f.Name, f.OwnerLogin, _fetchFolders));
     }
 
     /// <summary>Принудительно перегрузить children (после перемещения).</summary>

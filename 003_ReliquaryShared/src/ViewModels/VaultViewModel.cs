@@ -197,7 +197,6 @@ public sealed partial class VaultViewModel : ViewModelBase
             }
             OnPropertyChanged(nameof(HasServerUploads));
 
-            Breadcrumbs.Clear();
             var chain = new List<VaultBreadcrumbViewModel>();
             // Walks up the parent links until it reaches root id 0, making one request per level.
             // Inserting at index 0 keeps the chain ordered from root to current folder.
@@ -212,6 +211,9 @@ public sealed partial class VaultViewModel : ViewModelBase
                 chain.Insert(0, new VaultBreadcrumbViewModel(info.Id, info.Name));
                 cur = info.ParentId;
             }
+            // Cleared only now, with no await before the refill, so an overlapping load cannot
+            // add its chain to this one.
+            Breadcrumbs.Clear();
             foreach (var c in chain) Breadcrumbs.Add(c);
             OnPropertyChanged(nameof(PathText));
             OnPropertyChanged(nameof(AtRoot));
@@ -290,7 +292,12 @@ public sealed partial class VaultViewModel : ViewModelBase
                 return;
 
             using var client = _svc.ClientFor(_server);
-            var versions = await client.VaultVersionsAsync(SelectedRow.Node.Id);
+            var row = SelectedRow;
+            var versions = await client.VaultVersionsAsync(row.Node.Id);
+            // Another pick may have started its own load meanwhile: only the row still selected
+            // gets its list, and it replaces whatever an overlapping load has put there.
+            if (SelectedRow != row) return;
+            Versions.Clear();
             foreach (var version in versions)
                 Versions.Add(new VaultVersionRowViewModel(version));
 

@@ -7,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Reliquary.Core;
 using Reliquary.Shared.Services;
+using Reliquary.Shared.ViewModels;
 using Reliquary.ViewModels;
 using Reliquary.Views;
 
@@ -70,6 +71,43 @@ public sealed class VaultViewHeadlessTests(ServerFixture f)
         await VaultViewTests.Settle(v);
         Assert.Equal(["Отчёты"], v.Rows.Select(r => r.Node.Name));
         window.Close();
+    }
+
+    /// Two picks in a row on the UI thread, the second before anything the first started has come back.
+    static async Task TwoQuickPicks(Action first, Action second, Func<Task?> load)
+    {
+        first();
+        var earlier = load();
+        second();
+        await (earlier ?? Task.CompletedTask);
+        await (load() ?? Task.CompletedTask);
+    }
+
+    [AvaloniaFact]
+    public async Task Quick_picks_show_one_files_versions_and_one_folders_breadcrumbs()
+    {
+        var v = await VaultViewTests.VaultOf(f, "nina", await f.NewUserAsync("nina"));
+        foreach (var name in new[] { "A", "B" })
+        {
+            v.NewFolderName = name;
+            await v.CreateFolderCommand.ExecuteAsync(null);
+        }
+        foreach (var (name, text) in new[] { ("x.txt", "x"), ("y.txt", "y"), ("y.txt", "y2") })
+        {
+            var file = Path.Combine(f.NewDir(), name);
+            File.WriteAllText(file, text);
+            var row = v.Rows.FirstOrDefault(r => r.Node.Name == name);
+            if (row is null) await v.UploadFileAsync(file);
+            else await v.UploadNewVersionForRowAsync(row, file, null, null);
+        }
+        await VaultViewTests.Settle(v);
+        VaultRowViewModel Row(string name) => v.Rows.Single(r => r.Node.Name == name);
+
+        await TwoQuickPicks(() => v.SelectedRow = Row("x.txt"), () => v.SelectedRow = Row("y.txt"), () => v.LoadVersionsCommand.ExecutionTask);
+        Assert.Equal(["v2", "v1"], v.Versions.Select(x => x.Label));
+
+        await TwoQuickPicks(() => v.OpenFolder(Row("A")), () => v.OpenFolder(Row("B")), () => v.LoadCommand.ExecutionTask);
+        Assert.Single(v.Breadcrumbs);
     }
 
     [AvaloniaFact]

@@ -85,8 +85,9 @@ public sealed partial class RepoGraphPageViewModel : RepoPageBase
     {
         if (Graph is not { HasOlder: true }) return Task.CompletedTask;
         // Skip counts commits from the newest one, so each step moves by the page size the server
-        // reported; for example, with a Limit of 50, Skip goes 0, 50, 100.
-        Skip += Graph.Limit;
+        // reported; for example, with a Limit of 50, Skip goes 0, 50, 100. The step starts from
+        // the page on screen, so a step whose load failed is not counted twice.
+        Skip = Graph.Skip + Graph.Limit;
         return LoadAsync();
     }
 
@@ -98,8 +99,9 @@ public sealed partial class RepoGraphPageViewModel : RepoPageBase
     {
         if (Skip == 0) return Task.CompletedTask;
         // Never goes below zero, so a page shorter than Limit still returns to the newest commits.
-        // Before any page has loaded, 200 is used as the step.
-        Skip = Math.Max(0, Skip - (Graph?.Limit ?? 200));
+        // Before any page has loaded, 200 is used as the step. As in OlderAsync, the step starts
+        // from the page on screen.
+        Skip = Math.Max(0, (Graph?.Skip ?? Skip) - (Graph?.Limit ?? 200));
         return LoadAsync();
     }
 
@@ -254,7 +256,10 @@ public sealed partial class RepoIssuesPageViewModel : RepoPageBase
     public Task LoadAsync() => RunGuarded(async () =>
     {
         using var c = Client();
-        var rows = await c.IssuesAsync(Repo.OwnerLogin, Repo.Name, State);
+        var state = State;
+        var rows = await c.IssuesAsync(Repo.OwnerLogin, Repo.Name, state);
+        // A later pick has started its own load meanwhile; that answer is the one to show.
+        if (state != State) return;
         Issues.Clear();
         foreach (var i in rows) Issues.Add(i);
         // StateLabel is computed from State, so it is refreshed together with the list.

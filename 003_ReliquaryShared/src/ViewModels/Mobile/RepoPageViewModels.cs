@@ -39,7 +39,10 @@ public sealed partial class RepoPullsPageViewModel : RepoPageBase
         using var client = Client();
         // "all" is sent as no filter (null); the other states are passed to the server as they
         // are.
-        var pulls = await client.PullsAsync(Repo.OwnerLogin, Repo.Name, State == "all" ? null : State);
+        var state = State;
+        var pulls = await client.PullsAsync(Repo.OwnerLogin, Repo.Name, state == "all" ? null : state);
+        // A later pick has started its own load meanwhile; that answer is the one to show.
+        if (state != State) return;
         // The list is cleared only after the request succeeds, so a failed reload leaves the
         // previous list in place.
         Pulls.Clear();

@@ -304,15 +304,16 @@ public sealed partial class VaultTabViewModel : ObservableObject
         // A length-unknown stream is spooled to local backing first.
         if (f.Length < 0)
         {
+            var original = f;
             var stream = await f.OpenReadAsync();
             try
             {
-                // f now refers to the spooled copy. The finally below disposes that copy, not the
-                // original source.
+                // f now refers to the spooled copy, which the last finally below disposes; the
+                // original source is disposed here once it has been read.
                 f = await SpooledUploadSource.CreateAsync(
                     stream, f.Name, Path.Combine(Shell.Platform.CacheDir, "spool"));
             }
-            finally { await stream.DisposeAsync(); }
+            finally { await stream.DisposeAsync(); (original as IDisposable)?.Dispose(); }
         }
         // Only sources with a bookmark can be reopened after a restart, so only those get a
         // pending entry. Without an active server the entry is keyed by "".
