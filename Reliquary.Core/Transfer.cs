@@ -5,7 +5,7 @@ namespace Reliquary.Core;
 /// "phase" query parameter on the blob part.
 ///
 /// Hashing is the client's SHA-256 pass over the source, the batch push's
-/// sequential hash phase (in the middle-pane worklist). The server doesn't
+/// sequential hash phase. The server doesn't
 /// act on the phases — they are client-side intent made visible — so it
 /// ignores the value rather than rejecting an unknown one.
 /// </summary>
@@ -41,7 +41,7 @@ public interface IUploadSource
 
     /// <summary>
     /// A platform file-access bookmark (security-scoped or
-    /// <c>content://</c> URI), or null. Recorded as the item's CentralPath
+    /// <c>content://</c> URI), or null. Recorded as the pending upload's Bookmark
     /// so the file can be re-fetched later.
     /// </summary>
     string? Bookmark { get; }

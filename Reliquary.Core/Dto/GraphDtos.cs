@@ -4,8 +4,7 @@ using System.Text.Json.Serialization;
 namespace Reliquary.Core.Dto;
 
 /// <summary>
-/// One commit in <c>git log --all</c> annotated with a simple vertical lane position —
-/// enough for a first-cut graph panel.
+/// One commit in <c>git log --all</c> annotated with a simple vertical lane position.
 /// </summary>
 public sealed record GraphNodeInfo(
     [property: JsonPropertyName("sha")] string Sha,

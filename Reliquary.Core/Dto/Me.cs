@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Reliquary.Core.Dto;
 
-/// <summary>Response from POST /api/auth/login/token — used by CLI first-run setup</summary>
+/// <summary>Response from POST /api/auth/login/token</summary>
 public sealed record LoginTokenResponse(
     [property: JsonPropertyName("login")] string Login,
     [property: JsonPropertyName("token")] string Token,
@@ -27,7 +27,7 @@ public sealed record Me(
 
 /// <summary>Request body for PATCH /api/me</summary>
 public sealed record PatchMeRequest(
-    [property: System.Text.Json.Serialization.JsonPropertyName("locale")] string? Locale = null,
-    [property: System.Text.Json.Serialization.JsonPropertyName("email")] string? Email = null,
-    [property: System.Text.Json.Serialization.JsonPropertyName("currentPassword")] string? CurrentPassword = null,
-    [property: System.Text.Json.Serialization.JsonPropertyName("newPassword")] string? NewPassword = null);
+    [property: JsonPropertyName("locale")] string? Locale = null,
+    [property: JsonPropertyName("email")] string? Email = null,
+    [property: JsonPropertyName("currentPassword")] string? CurrentPassword = null,
+    [property: JsonPropertyName("newPassword")] string? NewPassword = null);

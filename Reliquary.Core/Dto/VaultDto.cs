@@ -3,9 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Reliquary.Core.Dto;
 
-// Vault DTO-kit.
-
-/// <summary>Yksittäisen vault-puun nimikkeen koko tila.</summary>
+/// <summary>Full state of one vault tree node.</summary>
 public sealed record VaultNodeInfo(
     [property: JsonPropertyName("id")] long Id,
     [property: JsonPropertyName("kind")] string Kind,
@@ -17,33 +15,33 @@ public sealed record VaultNodeInfo(
     [property: JsonPropertyName("currentVersion")] VaultVersionInfo? CurrentVersion);
 
 /// <summary>
-/// Kansion sisällön listaus: kansioiden alikansiot + tiedostot.
+/// Listing of a folder: its subfolders and files.
 /// </summary>
 public sealed record VaultTreeResponse(
     [property: JsonPropertyName("parentId")] long ParentId,
     [property: JsonPropertyName("folders")] IReadOnlyList<VaultNodeInfo> Folders,
     [property: JsonPropertyName("files")] IReadOnlyList<VaultNodeInfo> Files,
-    // Tämän kansion uploadit.
+    // Uploads into this folder.
     [property: JsonPropertyName("uploads")] IReadOnlyList<VaultUploadInfo>? Uploads = null);
 
-/// <summary>Luo kansio.</summary>
+/// <summary>Create a folder.</summary>
 public sealed record CreateVaultFolderRequest(
     [property: JsonPropertyName("parentId")] long ParentId,
     [property: JsonPropertyName("name")] string Name);
 
 /// <summary>
-/// Osittainen päivitys: nimen vaihto ja/tai siirto toisen kansion alle.
+/// Partial update: rename and/or move under another folder.
 /// </summary>
 public sealed record PatchVaultNodeRequest(
     [property: JsonPropertyName("name")] string? Name = null,
     [property: JsonPropertyName("parentId")] long? ParentId = null);
 
-/// <summary>Versio-metadatan osittainen päivitys.</summary>
+/// <summary>Partial update of version metadata.</summary>
 public sealed record PatchVaultVersionRequest(
     [property: JsonPropertyName("title")] string? Title = null,
     [property: JsonPropertyName("description")] string? Description = null);
 
-/// <summary>Yksi jakolinkki summary.</summary>
+/// <summary>One share link.</summary>
 public sealed record VaultShareInfo(
     [property: JsonPropertyName("id")] long Id,
     [property: JsonPropertyName("nodeId")] long NodeId,
@@ -53,7 +51,7 @@ public sealed record VaultShareInfo(
     [property: JsonPropertyName("token")] string? Token,
     [property: JsonPropertyName("url")] string Url);
 
-/// <summary>Suora jako yksittäiselle käyttäjälle summary.</summary>
+/// <summary>Direct share to one user.</summary>
 public sealed record VaultGrantInfo(
     [property: JsonPropertyName("granteeLogin")] string GranteeLogin,
     [property: JsonPropertyName("grantedAt")] string GrantedAt);

@@ -14,8 +14,7 @@ public static class CommitGraph
     public static CommitGraphResult Build(string logOutput, IReadOnlyDictionary<string, List<string>> tips)
     {
         var rows = Parse(logOutput);
-        var empty = new CommitGraphResult([], [], 0, false);
-        if (rows.Count == 0) return empty;
+        if (rows.Count == 0) return new CommitGraphResult([], [], 0, false);
 
         // Only the first Window rows are laid out; truncated tells the caller older history was
         // cut off, e.g. 250 parsed rows keep 200.
@@ -23,7 +22,7 @@ public static class CommitGraph
         if (truncated) rows = rows.Take(Window).ToList();
 
         var inWindow = rows.Select(r => r.Sha).ToHashSet();
-        var byS = rows.ToDictionary(r => r.Sha);
+        var bySha = rows.ToDictionary(r => r.Sha);
 
         // Longest path down to a non-window parent: y for a topological sort where children sit above.
         var depth = new Dictionary<string, int>();
@@ -36,7 +35,7 @@ public static class CommitGraph
             // instead of recursing without end.
             depth[sha] = 0; // refined after recursion (guards against cycles, which git log can't emit anyway)
             var best = -1;
-            if (byS.TryGetValue(sha, out var r))
+            if (bySha.TryGetValue(sha, out var r))
                 foreach (var p in r.Parents)
                     if (inWindow.Contains(p)) best = Math.Max(best, Depth(p));
             return depth[sha] = best + 1;
@@ -72,7 +71,6 @@ public static class CommitGraph
             var l = OwnedLane(r.Sha);
             // A commit nobody reserved starts a new line in the lowest free lane.
             if (l >= 0) laneOwner[l] = null; else l = LowestFree();
-            laneOwner[l] = null;
             lane[r.Sha] = l;
             var firstInherited = false;
             foreach (var p in r.Parents)

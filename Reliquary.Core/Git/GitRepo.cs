@@ -243,9 +243,8 @@ public sealed class GitRepo
 
     private async Task<string> RunDiff(string[] args, CancellationToken ct)
     {
-        var r = await _git.RunAsync(Dir, args, ct);
         // Exit code is ignored; a failed diff yields empty or partial stdout.
-        return r.Stdout;
+        return (await _git.RunAsync(Dir, args, ct)).Stdout;
     }
 
     /// <summary>
@@ -312,9 +311,8 @@ public sealed class GitRepo
         CancellationToken ct = default)
     {
         // One extra row is requested: 201 rows means another page exists after skip+200.
-        const int pageSize = 200;
         var args = new List<string> { "log", "--format=%H%x00%P%x00%s%x00%an%x00%aI",
-            "--date=iso-strict", "--topo-order", "-n", (pageSize + 1).ToString(),
+            "--date=iso-strict", "--topo-order", "-n", (CommitGraph.Window + 1).ToString(),
             "--skip=" + skip };
         if (allBranches) args.Add("--all");
         var raw = await _git.RunAsync(Dir, args, ct);

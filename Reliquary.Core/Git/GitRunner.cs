@@ -171,12 +171,12 @@ public sealed class GitRunner
 
         var capture = new StringBuilder();
         // Stdout lines only go to onLine. The returned Stdout is always empty.
-        var a = PumpAsync(p.StandardOutput, onLine, null);
-        var b = PumpAsync(p.StandardError, onLine, capture);
+        var stdoutPump = PumpAsync(p.StandardOutput, onLine, null);
+        var stderrPump = PumpAsync(p.StandardError, onLine, capture);
         // Killing the tree closes both pipes, which ends both pumps, so the WhenAll below can
         // finish after a cancel.
         using var killOnCancel = ct.Register(() => { try { p.Kill(true); } catch { } });
-        await Task.WhenAll(a, b);
+        await Task.WhenAll(stdoutPump, stderrPump);
         // An uncancellable wait lets the process be reaped after a kill. The cancel is then
         // reported on the next line rather than as an exit code.
         await p.WaitForExitAsync(CancellationToken.None);
