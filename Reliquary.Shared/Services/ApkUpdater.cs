@@ -36,8 +36,8 @@ public sealed class ApkUpdater
         _ = AppVersion.TryParse(InstalledVersion, out AppVersion installed);
 
         // The offered version is reported either way; the install offer only for a strict upgrade.
-        bool fromServer = AppVersion.TryParse(entry.Version, out AppVersion remote) && remote.CompareTo(installed) > 0;
-        if (!fromServer)
+        bool isNewer = AppVersion.TryParse(entry.Version, out AppVersion remote) && remote.CompareTo(installed) > 0;
+        if (!isNewer)
         {
             // Passing null deletes every file in the updates folder, including a finished download
             // of an older offer.

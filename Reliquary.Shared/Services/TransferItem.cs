@@ -125,11 +125,11 @@ public sealed partial class TransferItem : ObservableObject
         OnPropertyChanged(nameof(Summary));
     }
 
-    private readonly System.Collections.Generic.List<(DateTime At, long Done)> _samples = new();
+    private readonly List<(DateTime At, long Done)> _samples = new();
     /// <summary>
     /// Stage ETA samples percent points, not bytes, over a ten-second window.
     /// </summary>
-    private readonly System.Collections.Generic.List<(DateTime At, int Percent)> _pctSamples = new();
+    private readonly List<(DateTime At, int Percent)> _pctSamples = new();
     private TransferPhase? _lastPhase;
     /// <summary>
     /// MinValue lets the first report pass the throttle.

@@ -2,7 +2,7 @@ namespace Reliquary.Shared.Text;
 
 /// <summary>Одна строка <em>unified diff</em>: <paramref name="Kind"/> —
 /// <c>"added"</c>/<c>"removed"</c>/<c>"meta"</c> (служебная шапка <c>---</c>/<c>+++</c>/<c>@@</c>) или
-/// <c>"context"</c> (без изменений) — для покраски в UI.</summary>
+/// <c>""</c> (без изменений) — для покраски в UI.</summary>
 public sealed record DiffLineInfo(string Kind, string Text)
 {
     /// <summary>

@@ -67,10 +67,10 @@ public sealed partial class AddServerViewModel : ViewModelBase
     {
         if (Probe == null || !Trusted) throw new InvalidOperationException("probe the server first");
         var cfg = _svc.Config;
-        var raw = TlsProbe.NormalizeUrl(Url);
+        var normalizedUrl = TlsProbe.NormalizeUrl(Url);
 
         var id = cfg.NextId();
-        var sref = new ServerRef { Id = id, Url = raw, Name = cfg.UniqueName(string.IsNullOrWhiteSpace(Name) ? Probe.Host : Name.Trim()) };
+        var sref = new ServerRef { Id = id, Url = normalizedUrl, Name = cfg.UniqueName(string.IsNullOrWhiteSpace(Name) ? Probe.Host : Name.Trim()) };
         // The pinned leaf certificate is written before login so that the client below can
         // validate against it through AbsCertPath.
         if (Probe.Scheme == "https" && !Probe.SystemTrusted && Probe.LeafPem != null)
@@ -83,7 +83,7 @@ public sealed partial class AddServerViewModel : ViewModelBase
             sref.CertPath = Path.Combine("servers", id + ".crt");
         }
 
-        using var client = new ServerClient(raw, null, cfg.AbsCertPath(sref));
+        using var client = new ServerClient(normalizedUrl, null, cfg.AbsCertPath(sref));
         var resp = await client.LoginTokenAsync(Login, Password);
         sref.Login = resp.Login;
 

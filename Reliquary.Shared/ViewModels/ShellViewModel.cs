@@ -90,8 +90,7 @@ public abstract partial class ShellViewModel : ViewModelBase
         // admin flag.
         if (active == null || !Svc.HasLiveToken(active)) { Me = null; OnPropertyChanged(nameof(Me)); OnPropertyChanged(nameof(IsAdmin)); return; }
         using var client = Svc.ClientFor(active);
-        var me = await client.MeAsync();
-        Me = me; OnPropertyChanged(nameof(Me)); OnPropertyChanged(nameof(IsAdmin));
+        Me = await client.MeAsync(); OnPropertyChanged(nameof(Me)); OnPropertyChanged(nameof(IsAdmin));
     });
 
     /// <summary>The explorer context for the active server (lazy).</summary>

@@ -7,11 +7,11 @@ namespace Reliquary.Shared.ViewModels;
 /// </summary>
 public sealed class VaultRowViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    public Reliquary.Core.Dto.VaultNodeInfo Node { get; }
+    public VaultNodeInfo Node { get; }
     public bool IsFolder => Node.Kind == "folder";
     public bool ShowShare { get; }
 
-    public VaultRowViewModel(Reliquary.Core.Dto.VaultNodeInfo node, string currentLogin)
+    public VaultRowViewModel(VaultNodeInfo node, string currentLogin)
     {
         Node = node;
         ShowShare = IsFolder && node.OwnerLogin == currentLogin;

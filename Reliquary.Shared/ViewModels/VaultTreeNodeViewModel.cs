@@ -32,20 +32,20 @@ public sealed partial class VaultTreeNodeViewModel : ObservableObject
     /// Only the first expand starts a load (or the next one, after a failed load). Later expands
     /// reuse the children until Invalidate runs.
     /// </summary>
-    partial void OnIsExpandedChanged(bool value) { if (value && !_loaded) LoadAsync(); }
+    partial void OnIsExpandedChanged(bool value) { if (value && !_loaded) _ = LoadAsync(); }
 
     public async Task LoadAsync()
     {
         if (_loaded || _fetchFolders == null) return;
         // The flag is set before the await, so a second call during the fetch returns at once.
         _loaded = true;
-        List<VaultNodeInfo> loaded;
+        List<VaultNodeInfo> folders;
         // A failed fetch leaves the placeholder and the node unloaded, so a later expand tries
         // again.
-        try { loaded = await _fetchFolders(Id); }
+        try { folders = await _fetchFolders(Id); }
         catch { _loaded = false; return; }
         Children.Clear();
-        foreach (var f in loaded) Children.Add(new VaultTreeNodeViewModel(f.Id, f.Name, f.OwnerLogin, _fetchFolders));
+        foreach (var f in folders) Children.Add(new VaultTreeNodeViewModel(f.Id, f.Name, f.OwnerLogin, _fetchFolders));
     }
 
     /// <summary>Принудительно перегрузить children (после перемещения).</summary>

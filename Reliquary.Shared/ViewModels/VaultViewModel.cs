@@ -13,11 +13,11 @@ namespace Reliquary.Shared.ViewModels;
 
 public sealed partial class VaultViewModel : ViewModelBase
 {
+    private readonly AppServices _svc;
     /// <summary>
     /// The same server reference is passed to every client created here, so all requests from this
     /// view model go to one server.
     /// </summary>
-    private readonly AppServices _svc;
     private readonly ServerRef _server;
 
     public ObservableCollection<string> ServerUploads { get; } = new();
@@ -48,7 +48,7 @@ public sealed partial class VaultViewModel : ViewModelBase
     }
 
     public string CurrentLogin => _server.Login;
-    public Reliquary.Shared.Services.TransferTracker Transfers => _svc.Transfers;
+    public TransferTracker Transfers => _svc.Transfers;
     public bool HasServerUploads => ServerUploads.Count > 0;
     public AppServices Services => _svc;
     public ServerRef Server => _server;
@@ -58,9 +58,9 @@ public sealed partial class VaultViewModel : ViewModelBase
 
     public string PathText => Breadcrumbs.Count == 0
         ? "Хранилище"
-        : "Хранилище / " + string.Join(" / ", SelectNames());
+        : "Хранилище / " + string.Join(" / ", BreadcrumbNames());
 
-    private IEnumerable<string> SelectNames()
+    private IEnumerable<string> BreadcrumbNames()
     {
         foreach (var c in Breadcrumbs) yield return c.Name;
     }
@@ -222,8 +222,7 @@ public sealed partial class VaultViewModel : ViewModelBase
             IsOwnFolder = folderNode is null || folderNode.OwnerLogin == CurrentLogin;
             MarkCurrentInTree();
 
-            var sid = savedId;
-            var row = sid.HasValue ? Rows.FirstOrDefault(r => r.Node.Id == sid.Value) : null;
+            var row = savedId.HasValue ? Rows.FirstOrDefault(r => r.Node.Id == savedId.Value) : null;
             _restoringSelection = true;
             SelectedRow = row;
             _restoringSelection = false;
@@ -381,7 +380,7 @@ public sealed partial class VaultViewModel : ViewModelBase
         {
             if (SelectedVersion is null) return;
             var version = SelectedVersion.Version;
-            await _svc.Transfers.RunAsync("download", System.IO.Path.GetFileName(destPath),
+            await _svc.Transfers.RunAsync("download", Path.GetFileName(destPath),
                 async (progress, ct) =>
                 {
                     using var client = _svc.ClientFor(_server);
@@ -514,7 +513,7 @@ public sealed partial class VaultViewModel : ViewModelBase
             // A node without a current version has nothing to download, so it returns quietly.
             if (row.Node.CurrentVersion is null) return;
             var versionId = row.Node.CurrentVersion.Id;
-            await _svc.Transfers.RunAsync("download", System.IO.Path.GetFileName(destPath),
+            await _svc.Transfers.RunAsync("download", Path.GetFileName(destPath),
                 async (progress, ct) =>
                 {
                     using var client = _svc.ClientFor(_server);

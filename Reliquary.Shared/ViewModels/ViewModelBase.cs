@@ -5,7 +5,7 @@ using Reliquary.Core;
 
 namespace Reliquary.Shared.ViewModels;
 
-/// The observable spine every mobile screen shares: busy/error state and one rule for how
+/// The observable spine every screen shares: busy/error state and one rule for how
 /// an operation's failure is presented. Kept free of UI types so it
 /// unit-tests with no Avalonia.
 public abstract partial class ViewModelBase : ObservableObject

@@ -6,7 +6,7 @@ namespace Reliquary.Shared.ViewModels.Mobile;
 /// <summary>
 /// Добавление сервера как отдельная страница (вместо десктопного <c>AddServerWindow</c>):
 /// список шагов-кнопок (<see cref="AddServerViewModel"/>) + превью входа под ним когда адрес
-/// доверен. Это та же модель, что десктопное окно «Сервера» справа; здесь она не окно.
+/// доверен. Это та же модель, что в десктопном окне; здесь она не окно.
 /// </summary>
 public sealed partial class AddServerPageViewModel : ObservableObject
 {

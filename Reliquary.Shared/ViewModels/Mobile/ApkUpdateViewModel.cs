@@ -125,12 +125,12 @@ public sealed partial class ApkUpdateViewModel : ObservableObject
             {
                 // Dropped first so a failed or cancelled download leaves no stale pairing behind.
                 _ready = null;
-                string? built = null;
+                string? downloaded = null;
                 await _shell.Services.Transfers.RunAsync("download", info.File, async (p, ct) =>
-                    built = await _updater.DownloadAsync(server, info, p, ct));
+                    downloaded = await _updater.DownloadAsync(server, info, p, ct));
                 // RunAsync returned without throwing, so the callback is taken to have assigned
-                // built.
-                file = built!;
+                // downloaded.
+                file = downloaded!;
                 _ready = (info, file);
             }
             // After NeedsPermission the file stays in _ready, so pressing update again installs

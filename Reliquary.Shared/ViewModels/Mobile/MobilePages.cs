@@ -24,7 +24,7 @@ public sealed partial class VaultFilePageViewModel : ObservableObject
         Row = row;
         // A page for a file requires an open vault. Without one, construction fails instead of
         // leaving Vault null.
-        Vault = shell.Vault ?? throw new System.InvalidOperationException("no vault");
+        Vault = shell.Vault ?? throw new InvalidOperationException("no vault");
         // Делает строку выбранной в хранилище.
         Vault.SelectedRow = row;
     }
@@ -103,7 +103,7 @@ public sealed partial class VaultSharePageViewModel : ObservableObject
         FolderName = folderName;
         // Both share and join pages need an active server configuration and throw when none is
         // set.
-        var server = shell.Services.Config.Active ?? throw new System.InvalidOperationException("no active server");
+        var server = shell.Services.Config.Active ?? throw new InvalidOperationException("no active server");
         Inner = new ShareFolderViewModel(shell.Services, server, nodeId, folderName);
     }
 
@@ -151,7 +151,7 @@ public sealed class VaultJoinPageViewModel : ObservableObject
     public VaultJoinPageViewModel(MobileShellViewModel shell)
     {
         Shell = shell;
-        var server = shell.Services.Config.Active ?? throw new System.InvalidOperationException("no active server");
+        var server = shell.Services.Config.Active ?? throw new InvalidOperationException("no active server");
         Inner = new JoinShareViewModel(shell.Services, server);
         Inner.PropertyChanged += (_, e) =>
         {
@@ -177,15 +177,15 @@ public sealed partial class VaultFolderPickerPageViewModel : ObservableObject
 {
     public MobileShellViewModel Shell { get; }
     private readonly VaultRowViewModel? _moving;
-    private readonly System.Collections.Generic.IReadOnlyList<IUploadSource>? _files;
-    private readonly System.Collections.Generic.List<(long Id, string Name)> _path = new();
+    private readonly IReadOnlyList<IUploadSource>? _files;
+    private readonly List<(long Id, string Name)> _path = new();
 
     /// <summary>Папки текущего уровня — «провалиться» в любую из них тапом.</summary>
     public ObservableCollection<VaultNodeInfo> Folders { get; } = new();
     [ObservableProperty] private bool _busy;
 
     private VaultFolderPickerPageViewModel(
-        MobileShellViewModel shell, VaultRowViewModel? moving, System.Collections.Generic.IReadOnlyList<IUploadSource>? files)
+        MobileShellViewModel shell, VaultRowViewModel? moving, IReadOnlyList<IUploadSource>? files)
     {
         Shell = shell;
         _moving = moving;
@@ -200,7 +200,7 @@ public sealed partial class VaultFolderPickerPageViewModel : ObservableObject
         new(shell, row, null);
 
     /// <summary>Выбор папки для загрузки файлов, начиная с корня.</summary>
-    public static VaultFolderPickerPageViewModel ForUpload(MobileShellViewModel shell, System.Collections.Generic.IReadOnlyList<IUploadSource> files) =>
+    public static VaultFolderPickerPageViewModel ForUpload(MobileShellViewModel shell, IReadOnlyList<IUploadSource> files) =>
         new(shell, null, files);
 
     public string Title => _moving == null ? "Куда загрузить?" : "Переместить «" + _moving.Node.Name + "» в…";

@@ -86,7 +86,7 @@ public sealed partial class RepoPageViewModel : RepoPageBase
                 ReadmePlain = "";
                 // These computed flags depend on Readme and IsEmpty, so they are raised by hand
                 // after each change.
-                Notify();
+                NotifyReadmeFlags();
                 return;
             }
             Readme = rm;
@@ -97,12 +97,12 @@ public sealed partial class RepoPageViewModel : RepoPageBase
             if (rm.IsMarkdown && rm.Text is { Length: > 0 })
                 foreach (var b in MarkdownLite.Parse(rm.Text)) ReadmeBlocks.Add(b);
             else ReadmePlain = rm.Text ?? "";
-            Notify();
+            NotifyReadmeFlags();
         }
         finally { c.Dispose(); }
     });
 
-    private void Notify()
+    private void NotifyReadmeFlags()
     {
         OnPropertyChanged(nameof(HasReadme));
         OnPropertyChanged(nameof(ReadmeTooLarge));

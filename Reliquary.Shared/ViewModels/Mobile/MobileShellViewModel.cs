@@ -13,7 +13,7 @@ namespace Reliquary.Shared.ViewModels.Mobile;
 /// [Общие папки][Настройки], полноэкранные страницы поверх них и шторка действий.
 ///
 /// Страница точки входа (выбор сервера) — обычная <see cref="ServersPageViewModel"/>; нет
-/// специального случая «первый запуск открывает другое окно», как было в прежней версии.
+/// специального случая «первый запуск открывает другое окно».
 /// </summary>
 public sealed partial class MobileShellViewModel : ShellViewModel
 {
@@ -150,7 +150,7 @@ public sealed partial class MobileShellViewModel : ShellViewModel
 
     // ---- жизненный цикл ------------------------------------------------------
 
-    /// <summary>Пойнт входа страницы: проверка обновления, загрузка стартовых данных активного сервера.</summary>
+    /// <summary>Точка входа страницы: проверка обновления, загрузка стартовых данных активного сервера.</summary>
     public async Task StartAsync()
     {
         // Не «ApkUpdateViewModel.CheckAsync (показывает ошибку)»: при первом запуске без
@@ -176,7 +176,7 @@ public sealed partial class MobileShellViewModel : ShellViewModel
         // offered on the add-server or login path.
         await ReloadActiveAsync();
         // На вкладку «Хранилище» возвращаются не вручную, а по напоминанию о недоехавшей
-        // отправке: ничего не теряется тихо, как в десктопном PendingUploadsBar.
+        // отправке: ничего не теряется тихо.
         OfferPendingUploads();
     }
 
@@ -339,7 +339,7 @@ public sealed partial class MobileShellViewModel : ShellViewModel
     [RelayCommand]
     private void GoBack() => Back();
 
-    /// <summary>Переключает активный сервер по id (тот же переход, что в повторяющемся десктопном пикере).</summary>
+    /// <summary>Переключает активный сервер по id (тот же переход, что в десктопном пикере).</summary>
     public void SwitchTo(string serverId)
     {
         // An unknown id is ignored.
@@ -392,10 +392,9 @@ public sealed partial class MobileShellViewModel : ShellViewModel
 
     // ---- реакция на добавление входа из любого окна -------------------------
     //
-    // Дочерние страницы входов/регистрации сообщают о результате через события
-    // (OnAdded/OnLoggedIn/OnRegistered) – здесь они сводятся в поведение корня: перезагрузка
-    // списка серверов и переход на соответствующую страницу. Это прежний перенос поведения
-    // десктопного AddServerWindow.OnAdded/OnLoggedIn, только без окон.
+    // Дочерние страницы входов/регистрации сообщают о результате через свойства Added/Done –
+    // здесь они сводятся в поведение корня: перезагрузка списка серверов и переход на
+    // соответствующую страницу, как в десктопных окнах входа, только без окон.
 
     internal async Task OnServerAddedAsync(ServerRef s)
     {
@@ -424,7 +423,7 @@ public sealed partial class MobileShellViewModel : ShellViewModel
         Nav.Pop();
     }
 
-    /// <summary>После переименования/удаления сервера перестраивает список, как <c>RebuildServersList</c> в десктопном пикере.</summary>
+    /// <summary>После переименования/удаления сервера перестраивает список, как в десктопном пикере.</summary>
     internal void OnServersChanged()
     {
         RebuildServers();

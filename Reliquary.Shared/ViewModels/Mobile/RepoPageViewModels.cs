@@ -8,14 +8,14 @@ using Reliquary.Shared.Text;
 
 namespace Reliquary.Shared.ViewModels.Mobile;
 
-// Read-only-страницы репозитория в третьей вкладке (ADR-071, ADR-080): pull
+// Read-only-страницы репозитория во вкладке «Репозитории»: pull
 // requests с деталью и issues с комментариями — чтение по серверу активного
-// аккаунта. Как и страницы коммитов (<see cref="RepoCommitsPageViewModel"/>,
+// аккаунта. Как и страницы коммитов (<see cref="RepoHistoryPageViewModel"/>,
 // <see cref="RepoCommitPageViewModel"/>), навигируются через общий
-// <see cref="NavStackViewModel"/>.
+// <see cref="NavigationStack"/>.
 
 /// <summary>Pull requests репозитория: фильтр открытые/влитые/закрытые/все,
-/// список с переходом к <see cref="RepoPullPageViewModel"/> (ADR-071).</summary>
+/// список с переходом к <see cref="RepoPullPageViewModel"/>.</summary>
 public sealed partial class RepoPullsPageViewModel : RepoPageBase
 {
     [ObservableProperty] private string _state = "open";
@@ -75,8 +75,8 @@ public sealed partial class RepoPullsPageViewModel : RepoPageBase
     public void Open(PullInfo pull) => Shell.Nav.Push(new RepoPullPageViewModel(Shell, Repo, pull.Number));
 }
 
-/// <summary>PR-деталь: описание (<see cref="MarkdownLite"/>), ветки, diff (ADR-067)
-/// и коммиты — каждый ведёт на per-commit страницу (ADR-081).</summary>
+/// <summary>PR-деталь: описание (<see cref="MarkdownLite"/>), ветки, diff
+/// и коммиты — каждый ведёт на per-commit страницу.</summary>
 public sealed partial class RepoPullPageViewModel : RepoPageBase
 {
     [ObservableProperty] private PullDetail? _detail;
@@ -141,7 +141,7 @@ public sealed partial class RepoPullPageViewModel : RepoPageBase
 }
 
 /// <summary>Issue-деталь: описание (<see cref="MarkdownLite"/>) и тред комментариев
-/// (ADR-080) — чтение по серверу активного аккаунта.</summary>
+/// — чтение по серверу активного аккаунта.</summary>
 public sealed partial class RepoIssuePageViewModel : RepoPageBase
 {
     [ObservableProperty] private IssueDetail? _detail;

@@ -5,8 +5,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace Reliquary.Shared.ViewModels.Mobile;
 
 /// <summary>
-/// The "Доступно мне" tab: the shares this device's account has been granted
-/// (issue #28 row 6). Backed by <see cref="VaultViewModel.SharedRoots"/>;
+/// The «Общие папки» tab: the shares this device's account has been granted.
+/// Backed by <see cref="VaultViewModel.SharedRoots"/>;
 /// opening one switches to the vault tab already browsing it.
 /// </summary>
 public sealed partial class SharedTabViewModel : ObservableObject

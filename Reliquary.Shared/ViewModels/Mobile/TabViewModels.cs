@@ -6,10 +6,9 @@ namespace Reliquary.Shared.ViewModels.Mobile;
 
 /// <summary>
 /// Вкладка «Репозитории». Сама вкладка — навигационный корень: список рендерит
-/// host из <see cref="MobileShellViewModel.CurrentPage"/> через
-/// <c>Nav.RootReposPage</c>, поэтому здесь только ссылка на shell. Отдельный
+/// host из <see cref="MobileShellViewModel.CurrentPage"/>, поэтому здесь только ссылка на shell. Отдельный
 /// класс (а не просто <see cref="MobileShellViewModel"/>) — для осмысленного
-/// <c>x:DataType</c> DataTemplate'а вкладки (ADR-068).
+/// <c>x:DataType</c> DataTemplate'а вкладки.
 /// </summary>
 public sealed class ReposTabViewModel
 {
@@ -19,9 +18,7 @@ public sealed class ReposTabViewModel
 }
 
 /// <summary>
-/// «Настройки» (ADR-076): сервер, тема, обновление. Логина нет
-/// в приложении — аккаунт создаётся в сайте (<c>[[reliquary-mobile-v01-scope]]</c>
-/// §2), поэтому диалога/логина/регистрации здесь нет.
+/// «Настройки»: сервер, тема, обновление. Входа на этой странице нет.
 /// </summary>
 public sealed partial class SettingsViewModel : ObservableObject
 {
@@ -90,16 +87,15 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public string Version => _shell.Update.InstalledVersion;
 
-    // Состояния обновления (проверяем/есть версия/не получилось/скачиваем/копируем в
-    // Загрузки) и скачанный файл в «Загрузках» — свойства <see cref="Update"/>,
-    // активируются кнопкой «Как обновить» (ADR-087, ADR-076).
+    // Состояния обновления (проверяем/есть версия/не получилось/скачиваем) и скачанный
+    // файл — свойства <see cref="Update"/>.
     public ApkUpdateViewModel Update => _shell.Update;
 
     [RelayCommand]
     public void ManageServers() => _shell.OpenServers();
 
     /// <summary>Открыть активный сервер (главная страница экземпляра) в браузере
-    /// — полезно, когда с телефона сайт открывается только через браузер (ADR-047).</summary>
+    /// — полезно, когда с телефона сайт открывается только через браузер.</summary>
     [RelayCommand]
     public Task OpenSiteAsync() => _launcher.OpenUrlAsync(_shell.ActiveSiteUrl);
 }

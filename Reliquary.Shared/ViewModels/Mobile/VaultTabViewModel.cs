@@ -9,8 +9,8 @@ namespace Reliquary.Shared.ViewModels.Mobile;
 /// <summary>
 /// The "Хранилище" tab: the <see cref="VaultViewModel"/> browsing flow plus the
 /// top-right "+" (create folder / upload file) and the per-row overflow menu
-/// (check in/out, share, rename, move, delete, download, version upload —
-/// issue #28 row 5). Owns no vault state of its own.
+/// (check in/out, share, rename, move, delete, download, version upload).
+/// Owns no vault state of its own.
 /// </summary>
 public sealed partial class VaultTabViewModel : ObservableObject
 {
@@ -84,7 +84,7 @@ public sealed partial class VaultTabViewModel : ObservableObject
     [RelayCommand]
     public void Join() => Shell.Nav.Push(new VaultJoinPageViewModel(Shell));
 
-    // ----- "+" create folder / upload file (issue #28 row 5) -----
+    // ----- "+" create folder / upload file -----
 
     /// <summary>Opens the create/upload choice sheet.</summary>
     [RelayCommand]
@@ -130,7 +130,7 @@ public sealed partial class VaultTabViewModel : ObservableObject
         });
     }
 
-    // ----- Per-row overflow menu (issue #28 row 5: F5-equivalents) -----
+    // ----- Per-row overflow menu -----
 
     /// <summary>Opens a row's overflow menu.</summary>
     [RelayCommand]
@@ -263,12 +263,12 @@ public sealed partial class VaultTabViewModel : ObservableObject
             var existing = Vault.Rows.FirstOrDefault(r => !r.IsFolder && r.Node.Name == f.Name);
             // Each conflict is awaited until its sheet closes before the next file is looked at.
             // This keeps prompts one at a time and in pick order.
-            if (existing is not null) await ConflictAsync(folderId, existing, f);
+            if (existing is not null) await PromptVersionConflictAsync(folderId, existing, f);
             else await UploadTrackedAsync("file", folderId, 0, f, null, null);
         }
     }
 
-    private Task ConflictAsync(long folderId, VaultRowViewModel existing, IUploadSource f)
+    private Task PromptVersionConflictAsync(long folderId, VaultRowViewModel existing, IUploadSource f)
     {
         // ShowSheetAsync is returned, so the caller's loop waits for confirm or skip before moving
         // on.

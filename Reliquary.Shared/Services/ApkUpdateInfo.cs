@@ -1,7 +1,7 @@
 namespace Reliquary.Shared.Services;
 
 /// <summary>
-/// Size is a byte count and Sha256 a checksum of File, going by the names.
+/// Size is the byte count of File and Sha256 its checksum.
 /// </summary>
 public sealed record ApkUpdateInfo(string Version, string File, long Size, string Sha256, string Notes);
 /// <summary>
