@@ -6,7 +6,7 @@ using Reliquary.Shared.Services;
 
 namespace Reliquary.Services;
 
-// Клон через HTTPS с PAT из хранилища через кредит-хелпер (без файлов с секретом),
+// Клон через HTTPS с PAT из хранилища через credential helper (без файлов с секретом),
 // доверие к самоподписанному серверу через http.<url>.sslCAInfo, авторство
 // коммитов настроено под сервер сразу.
 public sealed class CloneService

@@ -2,7 +2,7 @@ using Reliquary.Core;
 
 namespace Reliquary.Services;
 
-// Кредит-хелпер git: `Reliquary credential-helper get` читает ввод git со stdin
+// Credential helper git: `Reliquary credential-helper get` читает ввод git со stdin
 // (host/username) и отдаёт PAT из хранилища.
 public static class CredentialHelper
 {

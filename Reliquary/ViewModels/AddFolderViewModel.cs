@@ -16,7 +16,7 @@ namespace Reliquary.ViewModels;
 /// </summary>
 public sealed partial class AddFolderViewModel : ViewModelBase {
   readonly AppServices _svc;
-  readonly CloneService _clone;
+  readonly CloneService _cloneService;
   public ObservableCollection<ServerRef> Servers { get; } = new();
   [ObservableProperty] ServerRef? _selectedServer;
   [ObservableProperty] string _localPath = "";
@@ -33,7 +33,7 @@ public sealed partial class AddFolderViewModel : ViewModelBase {
   [ObservableProperty] CloneRef? _adopted;
   public AddFolderViewModel(AppServices svc) {
     _svc = svc;
-    _clone = new CloneService(svc);
+    _cloneService = new CloneService(svc);
     foreach (var s in svc.Config.Servers) Servers.Add(s);
     SelectedServer = svc.Config.Active ?? Servers.FirstOrDefault();
     // CanAdopt also reads Busy, which the base class raises: after InspectFolder the name is
@@ -71,8 +71,8 @@ public sealed partial class AddFolderViewModel : ViewModelBase {
     if (LocalPath.Length == 0) return;
     // Имя по умолчанию — имя папки.
     if (Name.Length == 0) Name = SuggestName(LocalPath);
-    ExistingOrigin = await _clone.DetectExistingOriginAsync(LocalPath);
-    HasCommits = await _clone.HasCommitsAsync(LocalPath);
+    ExistingOrigin = await _cloneService.DetectExistingOriginAsync(LocalPath);
+    HasCommits = await _cloneService.HasCommitsAsync(LocalPath);
     // Offer an immediate push only when the folder already has commits.
     PushNow = HasCommits;
   });
@@ -82,7 +82,7 @@ public sealed partial class AddFolderViewModel : ViewModelBase {
     // Clear the previous run's progress so the bar starts hidden.
     Progress = "";
     ProgressPercent = -1;
-    Adopted = await _clone.AdoptFolderAsync(SelectedServer, SelectedServer.Login, Name,
+    Adopted = await _cloneService.AdoptFolderAsync(SelectedServer, SelectedServer.Login, Name,
       LocalPath, IsPublic ? "public" : "private", PushNow, ShowGitLine);
   });
   /// <summary>
@@ -93,7 +93,7 @@ public sealed partial class AddFolderViewModel : ViewModelBase {
     // Trailing separators are cut first, otherwise GetFileName("../foo/") returns an empty string
     // instead of "foo".
     var trimmed = path.TrimEnd('\\', '/');
-    var name = System.IO.Path.GetFileName(trimmed);
+    var name = Path.GetFileName(trimmed);
     // A root or separator-only path leaves no name, so "repo" is used instead.
     return string.IsNullOrWhiteSpace(name) ? "repo" : name;
   }

@@ -13,7 +13,7 @@ namespace Reliquary.ViewModels;
 public sealed partial class CloneViewModel : ViewModelBase
 {
     private readonly AppServices _svc;
-    private readonly CloneService _clone;
+    private readonly CloneService _cloneService;
 
     public ObservableCollection<ServerRef> Servers { get; } = new();
     public ObservableCollection<RepoInfo> Repos { get; } = new();
@@ -49,7 +49,7 @@ public sealed partial class CloneViewModel : ViewModelBase
     public CloneViewModel(AppServices svc)
     {
         _svc = svc;
-        _clone = new CloneService(svc);
+        _cloneService = new CloneService(svc);
         foreach (var s in svc.Config.Servers) Servers.Add(s);
         PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Busy)) OnPropertyChanged(nameof(CanClone)); };
         // This assigns the backing field, not the property, so OnSelectedServerChanged does not
@@ -85,11 +85,7 @@ public sealed partial class CloneViewModel : ViewModelBase
         ProgressPercent = -1;
         // Each git output line arrives off the UI thread; ShowGitLine moves the property updates
         // back onto the UI thread before they touch bindings.
-        var clone = await _clone.CloneAsync(SelectedServer, SelectedRepo.OwnerLogin, SelectedRepo.Name, DestinationParent, line =>
-        {
-            ShowGitLine(line);
-        });
-        Cloned = clone;
+        Cloned = await _cloneService.CloneAsync(SelectedServer, SelectedRepo.OwnerLogin, SelectedRepo.Name, DestinationParent, ShowGitLine);
     });
 
     /// <summary>

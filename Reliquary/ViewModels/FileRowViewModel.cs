@@ -6,13 +6,13 @@ namespace Reliquary.ViewModels;
 /// Строка списка файлов с чекбоксом.
 public sealed partial class FileRowViewModel : ObservableObject
 {
-    private readonly System.Action<FileRowViewModel> _onToggle;
+    private readonly Action<FileRowViewModel> _onToggle;
 
     public FileChange Change { get; }
 
     [ObservableProperty] private bool _isChecked;
 
-    public FileRowViewModel(FileChange c, bool isChecked, System.Action<FileRowViewModel> onToggle)
+    public FileRowViewModel(FileChange c, bool isChecked, Action<FileRowViewModel> onToggle)
     {
         Change = c;
         _isChecked = isChecked;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Reliquary.Core;
 using Reliquary.Shared.Services;
 using Reliquary.Shared.ViewModels;
-using Reliquary.ViewModels;
 using Velopack;
 
 namespace Reliquary.ViewModels;
@@ -308,7 +307,7 @@ public sealed partial class MainWindowViewModel : ShellViewModel
                 UpdateStatus = null;
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // An unreachable or failing feed is reported here rather than escaping the command.
             UpdateStatus = "Не удалось проверить обновления: " + ex.Message;
@@ -338,7 +337,7 @@ public sealed partial class MainWindowViewModel : ShellViewModel
             UpdateStatus = "Перезапуск…";
             updater.ApplyAndRestart(_pendingUpdate);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // UpdateBusy is reset only on failure; on success ApplyAndRestart is expected to
             // restart the app.

@@ -13,7 +13,7 @@ namespace Reliquary.ViewModels;
 public sealed partial class NewRepoViewModel : ViewModelBase
 {
     private readonly AppServices _svc;
-    private readonly CloneService _clone;
+    private readonly CloneService _cloneService;
 
     [ObservableProperty] private string _name = "";
     [ObservableProperty] private string _description = "";
@@ -30,7 +30,7 @@ public sealed partial class NewRepoViewModel : ViewModelBase
     public NewRepoViewModel(AppServices svc)
     {
         _svc = svc;
-        _clone = new CloneService(svc);
+        _cloneService = new CloneService(svc);
     }
 
     public string ActiveServerName => _svc.Config.Active?.Name ?? "(нет сервера)";
@@ -74,7 +74,7 @@ public sealed partial class NewRepoViewModel : ViewModelBase
     {
         // The active server is read once, so a change made while awaiting does not split create
         // and clone across servers.
-        var s = _svc.Config.Active ?? throw new System.InvalidOperationException("нет активного сервера");
+        var s = _svc.Config.Active ?? throw new InvalidOperationException("нет активного сервера");
         using var client = _svc.ClientFor(s);
 
         RepoDetail created = await client.CreateRepoAsync(new CreateRepoRequest(
@@ -85,6 +85,6 @@ public sealed partial class NewRepoViewModel : ViewModelBase
         // Resetting to -1 hides the bar until git reports its first percentage.
         ProgressPercent = -1;
         // Cloning uses the owner and name returned by the server, not the typed ones.
-        Cloned = await _clone.CloneAsync(s, created.OwnerLogin, created.Name, DestinationParent, ShowGitLine);
+        Cloned = await _cloneService.CloneAsync(s, created.OwnerLogin, created.Name, DestinationParent, ShowGitLine);
     });
 }

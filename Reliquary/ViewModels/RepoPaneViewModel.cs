@@ -31,7 +31,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
     /// <summary>Папки репозитория уже нет (удалена — отдельно или всем пакетом). Следующее действие
     /// не доходит до git; проверку делает <see cref="RepoPresent"/>.</summary>
     private bool _gone;
-    private readonly System.Action _onGone;
+    private readonly Action _onGone;
 
     /// <summary>Есть ли папка репозитория; если исчезла — сигнализирует наружу <i>один раз</i>,
     /// повторные действия просто ничего не делают.</summary>
@@ -107,7 +107,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
     [ObservableProperty] private FileRowViewModel _selectedFile;
     [ObservableProperty] private string _branch = "";
 
-    private readonly System.Collections.Generic.HashSet<string> _unchecked = new();
+    private readonly HashSet<string> _unchecked = new();
     private bool _suppressDiffReload;
 
     public bool HasChanges => Changes.Count > 0;
@@ -208,11 +208,11 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         {
             var n = CheckedCount;
             var b = string.IsNullOrEmpty(Branch) ? "ветку" : Branch;
-            return n == 0 ? $"Зафиксировать в {b}" : $"Зафиксировать {n} {Plural(n)} в {b}";
+            return n == 0 ? $"Зафиксировать в {b}" : $"Зафиксировать {n} {PluralFiles(n)} в {b}";
         }
     }
 
-    private static string Plural(int n)
+    private static string PluralFiles(int n)
     {
         // Russian plural rule: 11–20 after mod 100 always take "файлов", so 11, 12 and 111 are
         // "файлов", while 21 is "файл", 22 is "файла" and 25 is "файлов".
@@ -221,7 +221,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         return (n % 10) switch { 1 => "файл", >= 2 and <= 4 => "файла", _ => "файлов" };
     }
 
-    /// <summary>Личность коммитера: логин на сервере репо и локальный <c>login@host</c> (server.md §3.2).</summary>
+    /// <summary>Личность коммитера: логин на сервере репо и локальный <c>login@host</c>.</summary>
     private (string name, string email) Committer()
     {
         var server = _svc.Config.Servers.FirstOrDefault(s => s.Id == _clone.ServerId);
@@ -313,7 +313,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         RaiseSyncChanged();
 
         // В «Проекте» — всё «как сейчас»: и проиндексированное, и ещё не внесённое, и новые неотслеживаемые.
-        var merged = new System.Collections.Generic.Dictionary<string, FileChange>();
+        var merged = new Dictionary<string, FileChange>();
         // Staged entries are written first and the other two lists only add paths not already
         // present, so for a path that is both staged and modified in the worktree the staged entry
         // wins.
@@ -415,7 +415,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
             // The summary ran off the UI thread; if the selection changed meanwhile, this result
             // is for a row that is no longer shown and is discarded.
             if (SelectedFile?.Path != sel.Path) return; // успел смениться
-            var head = $"Новая папка «{sel.Path}»: {count} {Plural(count)}, {TransferFormat.Bytes(bytes)}"
+            var head = $"Новая папка «{sel.Path}»: {count} {PluralFiles(count)}, {TransferFormat.Bytes(bytes)}"
                      + (capped ? " (посчитаны первые 50 000)" : "");
             // The header holds the count and size, so an equal header means the same summary and
             // the lines are left alone.
@@ -447,11 +447,11 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
 
     /// <summary>Сколько файлов внутри новой, не зафиксированной папки, сколько они весят, первые имена и
     /// прерван ли счёт: обход останавливается на пятидесяти тысячах файлов.</summary>
-    internal static (int Count, long Bytes, System.Collections.Generic.List<string> Sample, bool Capped) FolderSummary(string dir)
+    internal static (int Count, long Bytes, List<string> Sample, bool Capped) FolderSummary(string dir)
     {
         int n = 0;
         long bytes = 0;
-        var sample = new System.Collections.Generic.List<string>(100);
+        var sample = new List<string>(100);
         var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None };
         try
         {
@@ -518,7 +518,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         // commit the whole tree instead of a path list.
         var everything = picked.Count == Changes.Count;
         // Переименование несёт исходный путь парой: без него исходный файл не попадает в фиксацию.
-        var paths = new System.Collections.Generic.List<string>(picked.Count);
+        var paths = new List<string>(picked.Count);
         foreach (var c in picked)
         {
             paths.Add(c.Path);
@@ -526,19 +526,19 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
             // path, the deletion of the old one would be left out of the commit.
             if (c.Change.OrigPath is { } orig) paths.Add(orig);
         }
-        var (cn, ce) = Committer();
+        var (committerName, committerEmail) = Committer();
         // Summary and details are captured before the transfer so edits typed while it runs do not
         // change the commit message.
         var summary = Summary.Trim();
         var details = Details;
-        var what = $"{picked.Count} {Plural(picked.Count)}";
+        var what = $"{picked.Count} {PluralFiles(picked.Count)}";
         await _svc.Transfers.RunItemAsync("git", Title, async (item, ct) =>
         {
             item.Label = "Коммит в «" + Title + "»";
             item.ReportStage("подготовка", -1, what);
             // Stage callbacks come from the git process, so they are marshalled to the UI thread
             // before the transfer item is touched.
-            await _repo.CommitSelectiveAsync(paths, everything, summary, details, cn, ce, stage => UiThread.Run(() => item.ReportStage(stage, -1, what)), ct);
+            await _repo.CommitSelectiveAsync(paths, everything, summary, details, committerName, committerEmail, stage => UiThread.Run(() => item.ReportStage(stage, -1, what)), ct);
         });
 
         Summary = "";
@@ -598,7 +598,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
 
     private static string PluralCommits(int n)
     {
-        // Same rule as Plural: 1 or 21 → "коммит", 3 → "коммита", 12 → "коммитов".
+        // Same rule as PluralFiles: 1 or 21 → "коммит", 3 → "коммита", 12 → "коммитов".
         var m = n % 100;
         if (m is >= 11 and <= 20) return "коммитов";
         return (n % 10) switch { 1 => "коммит", >= 2 and <= 4 => "коммита", _ => "коммитов" };
@@ -607,7 +607,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
     // ---------- ИСТОРИЯ ----------
 
     public ObservableCollection<CommitRowViewModel> History { get; } = new();
-    [ObservableProperty] private Reliquary.Core.Git.CommitGraphResult _graph;
+    [ObservableProperty] private CommitGraphResult _graph;
     [ObservableProperty] private bool _historyAllBranches = true;
     [ObservableProperty] private bool _historyHasOlder;
     [ObservableProperty] private CommitRowViewModel _selectedCommit;
@@ -643,7 +643,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         // The count check adds to the signature, which already covers the shas, tips and the older
         // flag; when both match, the row objects and selection stay as they are.
         if (sig == _historySig && History.Count == sorted.Count) return;
-        Graph = new Reliquary.Core.Git.CommitGraphResult(sorted, g.Edges, g.Lanes, g.HasOlder);
+        Graph = new CommitGraphResult(sorted, g.Edges, g.Lanes, g.HasOlder);
         HistoryHasOlder = g.HasOlder;
         var keepSha = SelectedCommit?.Sha;
         History.Clear();
@@ -663,7 +663,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         // commit has been loaded.
         if (sel.Sha == _cardSha) return; // авто-обновление: та же карта — не перестраивать секции с нуля
         var card = await _repo.CommitCardAsync(sel.Sha);
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         var c = card.Commit;
         sb.Append("commit ").Append(c.Sha).Append('\n');
         sb.Append("Автор:  ").Append(c.AuthorName).Append(" <").Append(c.AuthorEmail).Append(">\n");
@@ -754,7 +754,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
 
     // ---------- ЗАДАЧИ ----------
 
-    private Reliquary.Core.ServerRef ServerOf() => _svc.Config.Servers.FirstOrDefault(s => s.Id == _clone.ServerId);
+    private ServerRef ServerOf() => _svc.Config.Servers.FirstOrDefault(s => s.Id == _clone.ServerId);
 
     public ObservableCollection<IssueRowViewModel> Issues { get; } = new();
     [ObservableProperty] private IssueRowViewModel _selectedIssue;
@@ -829,7 +829,7 @@ public sealed partial class RepoPaneViewModel : ViewModelBase
         using var client = _svc.ClientFor(s);
         var next = sel.IsOpen ? "closed" : "open";
         // Only the state is sent; the title and body are passed as null.
-        await client.PatchIssueAsync(_clone.OwnerLogin, _clone.Name, sel.Number, new Reliquary.Core.Dto.PatchIssueRequest(null!, null!, next));
+        await client.PatchIssueAsync(_clone.OwnerLogin, _clone.Name, sel.Number, new Reliquary.Core.Dto.PatchIssueRequest(State: next));
         await LoadIssuesInner();
         await LoadIssueDetailInner();
     });

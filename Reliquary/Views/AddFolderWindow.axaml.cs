@@ -1,4 +1,3 @@
-#pragma warning disable CS0169, CS0414, CS0219, CS8618, CS8794
 namespace Reliquary.Views;
 
 using System;
@@ -36,9 +35,7 @@ public partial class AddFolderWindow : Window
 
     private async void OnBrowse(object? s, RoutedEventArgs e)
     {
-        var dialogs = StorageProvider;
-        var opts = new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Какую папку добавить" };
-        var result = await dialogs.OpenFolderPickerAsync(opts);
+        var result = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Какую папку добавить" });
         // An empty result means the picker was cancelled. The DataContext check skips windows
         // built with the parameterless constructor, which have no view model.
         if (result.Count > 0 && DataContext is AddFolderViewModel vm)

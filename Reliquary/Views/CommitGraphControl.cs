@@ -8,7 +8,7 @@ using System.Collections.Generic;
 namespace Reliquary.Views;
 
 /// <summary>
-/// Кастомная отрисовка графа коммитов (L4.5): вертикальные линии ветвей + маркер
+/// Кастомная отрисовка графа коммитов: вертикальные линии ветвей + маркер
 /// коммита строки — в стиле JetBrains Git Log. Отрисовка повторяет готовую
 /// раскладку (<see cref="CommitGraphResult"/>).
 /// </summary>
@@ -23,10 +23,10 @@ public sealed class CommitGraphControl : Control
     /// <summary>Ширина ячейки линии (px).</summary>
     public const double LaneW = 14;
 
-    /// <summary>Высота строки (px), совпадает с DataGrid RowHeight.</summary>
+    /// <summary>Высота строки (px).</summary>
     public const double RowH = 22;
 
-    private const double Dot = 4; // радиус маркера
+    private const double DotRadius = 4; // радиус маркера
     private const int LaneColours = 6; // размер палитры линий
 
     public CommitGraphResult? Graph
@@ -71,7 +71,7 @@ public sealed class CommitGraphControl : Control
     {
         var lanes = Graph?.Lanes ?? 1;
         // The width is never below one lane, e.g. 3 lanes give 42 px and a null graph gives 14 px.
-        return new Size(System.Math.Max(1, lanes) * LaneW, RowH);
+        return new Size(Math.Max(1, lanes) * LaneW, RowH);
     }
 
     public override void Render(DrawingContext ctx)
@@ -106,17 +106,17 @@ public sealed class CommitGraphControl : Control
             {
                 continue;
             }
-            // Only edges whose child row lies below its parent row are drawn.
+            // Only edges whose parent row lies below its child row are drawn.
             if (yFrom <= yTo)
             {
                 continue;
             }
-            var topNode = nodes[yTo];        // выше в DAG (к родителю)
-            var botNode = nodes[yFrom];      // ниже (потомок)
-            // The segment takes the colour of the child's lane in every row it crosses.
+            var topNode = nodes[yTo];        // выше (потомок)
+            var botNode = nodes[yFrom];      // ниже в DAG (родитель)
+            // The segment takes the colour of the parent's lane in every row it crosses.
             var pen = new Pen(LaneBrush(botNode.Y), 1.6);
-            // In the parent's row the line runs from its dot at mid-height down to the child's
-            // lane at the bottom edge. In the child's row it rises from the top to the dot. Rows
+            // In the child's row the line runs from its dot at mid-height down to the parent's
+            // lane at the bottom edge. In the parent's row it rises from the top to the dot. Rows
             // in between get a full vertical.
             if (here == yTo)
             {
@@ -135,6 +135,6 @@ public sealed class CommitGraphControl : Control
         var node = nodes[here];
         var cx = X(node.Y);
         var brush = LaneBrush(node.Y);
-        ctx.DrawEllipse(brush, null, new Point(cx, mid), Dot, Dot);
+        ctx.DrawEllipse(brush, null, new Point(cx, mid), DotRadius, DotRadius);
     }
 }

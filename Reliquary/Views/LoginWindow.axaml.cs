@@ -36,8 +36,7 @@ public partial class LoginWindow : Window
 
     private async void OnRegister(object? s, RoutedEventArgs e)
     {
-        var win = new RegisterWindow(_svc, _server);
-        await win.ShowDialog(this);
+        await new RegisterWindow(_svc, _server).ShowDialog(this);
     }
 
     /// Забыл пароль → открываем страницу /forgot сервера в браузере.

@@ -43,10 +43,10 @@ namespace Reliquary.Views {
             scope.Complete();
         }
 
-        private Geometry? Icon(string key) => this.FindResource(key) as Geometry;
+        private Geometry? FindIcon(string key) => this.FindResource(key) as Geometry;
 
         private PathIcon MakeIcon(string key, double size) {
-            return new PathIcon { Data = Icon(key), Width = size, Height = size };
+            return new PathIcon { Data = FindIcon(key), Width = size, Height = size };
         }
 
         private static void BindResource(Control control, AvaloniaProperty property, string key) {
@@ -349,7 +349,7 @@ namespace Reliquary.Views {
             Grid.SetColumn(syncIcon, 0);
             syncIcon.Bind(PathIcon.DataProperty, new Binding("ActiveRepo.SyncIcon") {
                 Converter = UiConverters.Icon,
-                FallbackValue = Icon("IcoSync")
+                FallbackValue = FindIcon("IcoSync")
             });
 
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };

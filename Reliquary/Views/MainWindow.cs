@@ -126,7 +126,7 @@ public partial class MainWindow : Window
     private async void ShowDialogAndSelect(Window dialog, Func<Window, CloneRef?> made)
     {
         var keep = Vm.SelectedClone?.Model.Path;
-        var server = Vm.Services.Config.ActiveServerId;
+        var serverId = Vm.Services.Config.ActiveServerId;
         this.FindControl<Button>("RepoBtn")!.Flyout!.Hide();
         await dialog.ShowDialog(this);
         Vm.RebuildServers();
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         // A server made active in the dialog goes through the same switch as a pick in the toolbar,
         // which loads its repos and profile; the rebuild already holds it, so it is set again
         // through null.
-        if (Vm.Services.Config.ActiveServerId != server && Vm.ActiveServer is { } active)
+        if (Vm.Services.Config.ActiveServerId != serverId && Vm.ActiveServer is { } active)
         {
             Vm.ActiveServer = null;
             Vm.ActiveServer = active;

@@ -52,9 +52,9 @@ public partial class RepoPaneView : UserControl
         chip.BindClass("del", new Binding("IsDeleted"), null);
         chip.BindClass("mod", new Binding("IsModified"), null);
 
-        var counts = new TextBlock();
-        counts.Bind(TextBlock.TextProperty, new Binding("Status"));
-        chip.Child = counts;
+        var statusLetter = new TextBlock();
+        statusLetter.Bind(TextBlock.TextProperty, new Binding("Status"));
+        chip.Child = statusLetter;
         grid.Children.Add(chip);
 
         return grid;

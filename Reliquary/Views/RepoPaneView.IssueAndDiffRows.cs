@@ -19,12 +19,12 @@ public partial class RepoPaneView : UserControl
             Spacing = 1
         };
 
-        var nameText = new TextBlock();
-        root.Children.Add(nameText);
-        nameText.Bind(TextBlock.TextProperty, new Binding("Title"));
-        nameText.FontWeight = FontWeight.SemiBold;
-        nameText.FontSize = 13;
-        nameText.TextTrimming = TextTrimming.CharacterEllipsis;
+        var titleText = new TextBlock();
+        root.Children.Add(titleText);
+        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.FontWeight = FontWeight.SemiBold;
+        titleText.FontSize = 13;
+        titleText.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var detailRow = new StackPanel();
         root.Children.Add(detailRow);
@@ -68,7 +68,7 @@ public partial class RepoPaneView : UserControl
 
     /// <summary>
     /// Comment panel template. AuthorLogin and CreatedAt sit in one horizontal row, which does
-    /// not wrap, so a long note can extend past the panel width.
+    /// not wrap, so a long author name or date can extend past the panel width.
     /// </summary>
     private static Control BuildCommentRow()
     {
@@ -86,17 +86,17 @@ public partial class RepoPaneView : UserControl
         headerRow.Orientation = Orientation.Horizontal;
         headerRow.Spacing = 8;
 
-        var titleText = new TextBlock();
-        headerRow.Children.Add(titleText);
-        titleText.Bind(TextBlock.TextProperty, new Binding("AuthorLogin"));
-        titleText.FontWeight = FontWeight.SemiBold;
-        titleText.FontSize = 12;
+        var authorText = new TextBlock();
+        headerRow.Children.Add(authorText);
+        authorText.Bind(TextBlock.TextProperty, new Binding("AuthorLogin"));
+        authorText.FontWeight = FontWeight.SemiBold;
+        authorText.FontSize = 12;
 
-        var noteText = new TextBlock();
-        headerRow.Children.Add(noteText);
-        noteText.Bind(TextBlock.TextProperty, new Binding("CreatedAt"));
-        noteText.Classes.Add("muted");
-        noteText.FontSize = 11;
+        var dateText = new TextBlock();
+        headerRow.Children.Add(dateText);
+        dateText.Bind(TextBlock.TextProperty, new Binding("CreatedAt"));
+        dateText.Classes.Add("muted");
+        dateText.FontSize = 11;
 
         // A SelectableTextBlock lets the user select and copy the body text, and TextWrapping
         // keeps long bodies inside the panel width.

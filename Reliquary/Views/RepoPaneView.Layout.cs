@@ -20,7 +20,7 @@ public partial class RepoPaneView : UserControl
 	internal ListBox HistoryList;
 	internal ListBox IssuesList;
 
-	private void InitializeComponent()
+	private void BuildLayout()
 	{
 		var names = new NameScope();
 
@@ -299,7 +299,7 @@ public partial class RepoPaneView : UserControl
 						Margin = new Thickness(12, 6),
 						Classes = { "muted" },
 						FontSize = 11,
-						Text = "показаны последние 200 коммитов",
+						Text = $"показаны последние {Reliquary.Core.Git.CommitGraph.Window} коммитов",
 						[!Visual.IsVisibleProperty] = new Binding("HistoryHasOlder"),
 					},
 					HistoryList,
@@ -598,7 +598,7 @@ public partial class RepoPaneView : UserControl
 	/// </summary>
 	private Geometry FindIcon(string key)
 	{
-		if ( this.TryFindResource(key, out var value) )
+		if (this.TryFindResource(key, out var value))
 			return value as Geometry;
 
 		return Application.Current?.FindResource(key) as Geometry;

@@ -7,7 +7,7 @@ public partial class RepoPaneView : UserControl
 {
     public RepoPaneView()
     {
-        InitializeComponent();
+        BuildLayout();
 
         // Tab lazy-load: trigger commits/issues fetch on tab switch
         Tabs.SelectionChanged += OnTabChanged;

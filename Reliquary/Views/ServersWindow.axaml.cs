@@ -36,8 +36,7 @@ public partial class ServersWindow : Window
     {
         // With no row selected, re-login has no server to target, so it does nothing.
         if (Vm.Selected == null) return;
-        var login = new LoginWindow(_svc, Vm.Selected.Model);
-        await login.ShowDialog(this);
+        await new LoginWindow(_svc, Vm.Selected.Model).ShowDialog(this);
         Vm.Refresh();
     }
 }

@@ -17,7 +17,7 @@ public partial class VaultVersionConflictWindow : Window
     public string VersionDescription => this.FindControl<TextBox>("DescriptionBox")!.Text ?? "";
 
     /// <summary>
-    /// Parameterless constructor, likely for the XAML designer or loader; the message then shows an
+    /// Parameterless constructor, for the XAML designer and loader; the message then shows an
     /// empty file name.
     /// </summary>
     public VaultVersionConflictWindow() : this("") { }

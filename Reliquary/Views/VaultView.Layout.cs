@@ -17,7 +17,7 @@ namespace Reliquary.Views;
 
 public partial class VaultView : UserControl
 {
-    private void InitializeComponent()
+    private void BuildLayout()
     {
         var scope = new NameScope();
 

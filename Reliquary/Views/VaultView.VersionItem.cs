@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Reliquary.Core;
 using Reliquary.ViewModels;
-using Reliquary.Views;
 namespace Reliquary.Views;
 public partial class VaultView : UserControl {
   /// <summary>

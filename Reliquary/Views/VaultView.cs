@@ -21,7 +21,7 @@ public partial class VaultView : UserControl
 
     public VaultView()
     {
-        InitializeComponent();
+        BuildLayout();
         // The flyout is read once here. It stays null if the button's flyout is not a Flyout, and
         // the Hide call below then does nothing.
         _deleteVersionFlyout = this.FindControl<Button>("DeleteVersionBtn").Flyout as Flyout;
@@ -34,16 +34,16 @@ public partial class VaultView : UserControl
         this.FindControl<Button>("JoinShareBtn").Click += OnJoinShare;
 
         var rowList = this.FindControl<ListBox>("RowList");
-        rowList.DoubleTapped += (_, __) =>
+        rowList.DoubleTapped += (_, _) =>
         {
             if (rowList.SelectedItem is VaultRowViewModel row) Vm!.OpenFolder(row);
         };
 
-        // Why: the "Добавить" button opens the listing's context menu.
+        // The "Добавить" button opens the listing's context menu.
         this.FindControl<Button>("AddMenuBtn").Click += (_, _) =>
             rowList.ContextMenu?.Open(rowList);
 
-        // Why: selecting a node in either tree (own or shared) navigates to it.
+        // Selecting a node in either tree (own or shared) navigates to it.
         var ownTree = this.FindControl<TreeView>("OwnTreeView");
         ownTree.SelectionChanged += (_, _) =>
         {
@@ -55,7 +55,7 @@ public partial class VaultView : UserControl
             if (sharedTree.SelectedItem is VaultTreeNodeViewModel node) Vm!.SelectTreeNode(node);
         };
 
-        // Why: drag and drop wired at the user-control level — the DropZone Border catches OS-file drags and node drags onto folder rows, the Root button accepts intra-app node drags to move into root.
+        // Drag and drop wired at the user-control level — the DropZone Border catches OS-file drags and node drags onto folder rows, the Root button accepts intra-app node drags to move into root.
         AttachedToVisualTree += (_, _) => WireDragDropTargets(rootBtn);
     }
 
@@ -101,7 +101,7 @@ public partial class VaultView : UserControl
 
     private IStorageProvider StorageProvider => TopLevel.GetTopLevel(this)!.StorageProvider;
 
-    // Why: per-row drag start. Track press in PointerPressed, start DoDragDrop from PointerMoved once the pointer has moved past a small threshold.
+    // Per-row drag start. Track press in PointerPressed, start DoDragDrop from PointerMoved once the pointer has moved past a small threshold.
     private void OnRowPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control ctl || ctl.DataContext is not VaultRowViewModel row) return;
@@ -132,7 +132,7 @@ public partial class VaultView : UserControl
         _ = await DragDrop.DoDragDrop(e, data, DragDropEffects.Move);
     }
 
-    // Why: walk up from a drop in the file listing to the containing folder-row Grid so drops anywhere on a folder row resolve to that folder.
+    // Walk up from a drop in the file listing to the containing folder-row Grid so drops anywhere on a folder row resolve to that folder.
     private static long? DropFolderIdAt(object? source)
     {
         if (source is not Visual visual) return null;
@@ -156,7 +156,7 @@ public partial class VaultView : UserControl
         e.DragEffects = e.Data.Contains(DataFormats.Files) ? DragDropEffects.Copy : DragDropEffects.None;
     }
 
-    // Why: overflow ⋯ button — open the row's ContextMenu so the hidden inline actions stay reachable.
+    // Overflow ⋯ button — open the row's ContextMenu so the hidden inline actions stay reachable.
     private void OnRowMenuButton(object? sender, RoutedEventArgs e)
     {
         // The menu button must be a direct child of the row Grid that owns the ContextMenu,
@@ -164,7 +164,7 @@ public partial class VaultView : UserControl
         if (sender is Control ctl && ctl.Parent is Grid grid) grid.ContextMenu?.Open(grid);
     }
 
-    // Why: an action's input TextBox sits in the same Panel as its button — surface it.
+    // An action's input TextBox sits in the same Panel as its button — surface it.
     private static TextBox? SiblingTextBox(object? sender)
     {
         if ((sender as Control)?.Parent is not Panel panel) return null;
@@ -264,7 +264,7 @@ public partial class VaultView : UserControl
         await Vm!.DeleteRowAsync(row, box?.Text ?? "");
     }
 
-    // Why: the flat listing accepts intra-app node drags (move into folder) and OS file drops (upload into the current folder, or as a new version when a file of that name already exists).
+    // The flat listing accepts intra-app node drags (move into folder) and OS file drops (upload into the current folder, or as a new version when a file of that name already exists).
     private async void OnDrop(object? s, DragEventArgs e)
     {
         if (e.Data.Get(VaultNodeDragFormat) is long nodeId)
@@ -312,7 +312,7 @@ public partial class VaultView : UserControl
         }
     }
 
-    // Why: save the selected version's title/description from the versions panel.
+    // Save the selected version's title/description from the versions panel.
     private async void OnSaveVersionMeta(object? sender, RoutedEventArgs e)
     {
         if (Vm!.SelectedVersion is { } v) await Vm.SaveVersionMetaAsync(v);
