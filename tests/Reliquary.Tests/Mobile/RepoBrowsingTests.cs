@@ -94,13 +94,13 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         await Phone.Until(() => src.Entries.Count == 1, "папка src");
         src.Open(src.Entries[0]);
         var text = Top<RepoFilePageViewModel>(shell);
-        await Phone.Until(() => text.IsLoaded, "текстовый файл");
-        Assert.True(text.IsTextView);
+        await text.LoadCommand.ExecutionTask!;
+        Assert.True(text.IsTextView, text.Error);
         Assert.Equal(("a\nB", "1\n2"), (text.Text, text.NumbersText));
         shell.Back(); shell.Back();
         tree.Open(tree.Entries.Single(e => e.Name == "README.md"));
         var md = Top<RepoFilePageViewModel>(shell);
-        await Phone.Until(() => md.IsLoaded, "markdown");
+        await md.LoadCommand.ExecutionTask!;
         Assert.True(md.IsMarkdownView && md.Blocks.Count == 2);
         md.ToggleSource();
         Assert.True(md.IsTextView);
@@ -118,8 +118,8 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         // History in pages of 50, a commit with its files and a file's diff.
         page.OpenHistory();
         var history = Top<RepoHistoryPageViewModel>(shell);
-        await Phone.Until(() => history.Commits.Count == 50, "первая страница истории");
-        Assert.True(history.HasMore);
+        await history.LoadMoreCommand.ExecutionTask!;
+        Assert.True(history.Commits.Count == 50 && history.HasMore);
         await history.LoadMoreAsync();
         Assert.Equal(100, history.Commits.Count);
         history.Open(history.Commits[0]);
@@ -133,8 +133,8 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         // Graph: older/newer pages and a branch pick.
         page.OpenGraph();
         var graph = Top<RepoGraphPageViewModel>(shell);
-        await Phone.Until(() => graph.Rows.Count > 0, "граф");
-        Assert.True(graph.HasOlder);
+        await graph.LoadCommand.ExecutionTask!;
+        Assert.True(graph.Rows.Count > 0 && graph.HasOlder);
         await graph.OlderAsync();
         Assert.True(graph.HasNewer && !graph.HasOlder);
         await graph.NewerAsync();
@@ -189,7 +189,7 @@ public sealed class RepoBrowsingTests(ServerFixture f)
         await shell.Sheet!.RunActionCommand.ExecuteAsync(shell.Sheet.Actions.Single(a => a.Label == "Все"));
         pulls.Open(Assert.Single(pulls.Pulls));
         var pull = Top<RepoPullPageViewModel>(shell);
-        await Phone.Until(() => pull.Detail != null, "pull request");
+        await pull.LoadCommand.ExecutionTask!;
         Assert.Equal("фича", Assert.Single(pull.Commits).Subject);
         Assert.True(pull.HasDiff);
     }
